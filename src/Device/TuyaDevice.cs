@@ -385,6 +385,34 @@ namespace TuyaSmart.Device
             IpAddress = ipAddress;
         }
 
+        /// <summary>
+        /// Builds a device from one entry of the cloud's device list. Its IP address is not known
+        /// yet; a beacon gives it later.
+        /// </summary>
+        internal TuyaDevice(TuyaDevices tuyaDevices, Dictionary<string, dynamic> deviceInfo)
+            : this()
+        {
+            this.TuyaDevices = tuyaDevices;
+
+            this.Id = deviceInfo["devId"];
+            this.Name = deviceInfo.ContainsKey("name") ? deviceInfo["name"].ToString().Trim() : string.Empty;
+            this.ProductId = deviceInfo["productId"];
+            this.LocalKey = deviceInfo["localKey"];
+
+            if (deviceInfo.ContainsKey("verSw"))
+            {
+                this.SoftwareVersion = deviceInfo["verSw"];
+            }
+
+            if (deviceInfo.ContainsKey("schemaInfo") && deviceInfo["schemaInfo"].ContainsKey("schema"))
+            {
+                this.DeviceSchema = deviceInfo["schemaInfo"]["schema"];
+                TuyaDeviceDataPoint.ProcessSchema(deviceInfo["schemaInfo"], this.TuyaDeviceDataPoints);
+            }
+
+            ProcessInitialUpdates(deviceInfo);
+        }
+
         private void ProcessInitialUpdates(Dictionary<string, dynamic> deviceInfo)
         {
             // device info may return this key as the current status

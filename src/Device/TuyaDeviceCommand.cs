@@ -15,6 +15,7 @@ namespace TuyaSmart.Device
         TcpStatus = 10,
         CloudRemoval = 11,
         MqttFirmwareUpdate = 15,
-        FirmwareUpdateStatus = 16
+        FirmwareUpdateStatus = 16,
+        UDP = 19
     }
 }

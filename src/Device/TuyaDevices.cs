@@ -6,9 +6,7 @@ using System.Runtime.Serialization;
 using System.Threading;
 using System.Threading.Tasks;
 using TuyaSmart.Cloud.Model;
-using TuyaSmart.DeviceSchema;
 using TuyaSmart.Util;
-using TuyaSmartMqtt.Message;
 
 namespace TuyaSmart.Device
 {

@@ -1,11 +1,11 @@
 using MQTTnet;
-using MQTTnet.Client;
+using MQTTnet.Formatter;
 using MQTTnet.Exceptions;
 using MQTTnet.Implementations;
 using MQTTnet.Protocol;
-using MQTTnet.Serializer;
 using Newtonsoft.Json;
 using System;
+using System.Buffers;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
@@ -40,6 +40,8 @@ namespace TuyaSmart.Device
         internal static readonly byte[] TuyaPacketSuffix = new byte[] { 0x00, 0x00, 0xAA, 0x55 };
 
         public int UdpBeaconPort { get; set; } = 6666;
+        public string MqttServer { get; set; } = "mq.mb.tuyaus.com";
+        public int MqttPort { get; set; } = 1883;
         public TimeSpan DeviceDataRescanTime { get; set; } = new TimeSpan(0, 1, 0); // 1 minute
         public TimeSpan DeviceSchemaRescanTime { get; set; } = new TimeSpan(4, 00, 0); // 4 hours
         public TimeSpan MinimumMqttResyncTime { get; set; } = new TimeSpan(0, 5, 0); // 5 minutes
@@ -102,7 +104,7 @@ namespace TuyaSmart.Device
 
         public async Task MqttConnect(CancellationToken cancellationToken)
         {
-            var mqttFactory = new MqttFactory();
+            var mqttFactory = new MqttClientFactory();
 
             mqttClient = mqttFactory.CreateMqttClient();
 
@@ -110,7 +112,7 @@ namespace TuyaSmart.Device
             var applicationMessage = new MqttApplicationMessageBuilder()
                 .WithTopic("tuya/smart/will")
                 .WithPayload(willMessage)
-                .WithAtLeastOnceQoS()
+                .WithQualityOfServiceLevel(MqttQualityOfServiceLevel.AtLeastOnce)
                 .WithRetainFlag(false)
                 .Build();
             var subMd5s = TuyaSmart.Util.MD5Util.GetMD5HexString(TuyaSmart.Util.MD5Util.GetMD5HexString(TuyaDevices.TuyaClient.AccessId) + TuyaDevices.TuyaClient.Ecode);
@@ -118,18 +120,21 @@ namespace TuyaSmart.Device
             var subMd5p = TuyaSmart.Util.MD5Util.GetMD5HexString(TuyaSmart.Util.MD5Util.GetMD5HexString(TuyaDevices.TuyaClient.AccessKey) + TuyaDevices.TuyaClient.Ecode);
             var password = subMd5p.Substring(subMd5p.Length / 2 - 8, 16);
             var options = new MqttClientOptionsBuilder()
-                .WithTcpServer("mq.mb.tuyaus.com")
+                .WithTcpServer(MqttServer, MqttPort)
                 .WithClientId(TuyaDevices.TuyaClient.Uid)
                 .WithCredentials(userName, password)
                 .WithProtocolVersion(MqttProtocolVersion.V310)
                 .WithCleanSession(true)
                 .WithKeepAlivePeriod(TimeSpan.FromSeconds(60))
-                .WithCommunicationTimeout(TimeSpan.FromSeconds(20))
-                .WithWillMessage(applicationMessage)
+                .WithTimeout(TimeSpan.FromSeconds(20))
+                .WithWillTopic(applicationMessage.Topic)
+                .WithWillPayload(willMessage)
+                .WithWillQualityOfServiceLevel(applicationMessage.QualityOfServiceLevel)
+                .WithWillRetain(applicationMessage.Retain)
                 .Build();
             var outTopic = TuyaDevices.TuyaClient.PartnerIdentity+"/mb/"+TuyaDevices.TuyaClient.Uid;
 
-            mqttClient.Connected += async (s, e) =>
+            mqttClient.ConnectedAsync += async e =>
             {
                 if (DateTime.UtcNow - LastMqttRecyncTimeUtc > MinimumMqttResyncTime)
                 {
@@ -144,7 +149,7 @@ namespace TuyaSmart.Device
                 try
                 {
                     await mqttClient.SubscribeAsync(
-                        new TopicFilterBuilder()
+                        new MqttTopicFilterBuilder()
                             .WithTopic(outTopic)
                             .Build()).ConfigureAwait(false);
                     var devices = TuyaDevices.GetDeviceIds();
@@ -167,11 +172,11 @@ namespace TuyaSmart.Device
                 }
                 _ = Task.Run(async () =>
                 {
-                    await mqttClient.DisconnectAsync();
+                    await mqttClient.DisconnectAsync(new MqttClientDisconnectOptionsBuilder().Build());
                 });
             };
             
-            mqttClient.Disconnected += async (s, e) =>
+            mqttClient.DisconnectedAsync += async e =>
             {
                 if (cancellationToken.IsCancellationRequested)
                 {
@@ -196,7 +201,7 @@ namespace TuyaSmart.Device
                 }
             };
             
-            mqttClient.ApplicationMessageReceived += (s, e) =>
+            mqttClient.ApplicationMessageReceivedAsync += async e =>
             {
                 try
                 {
@@ -209,7 +214,7 @@ namespace TuyaSmart.Device
                         {
                             return;
                         }
-                        device.HandleMqttData(e.ApplicationMessage.Payload);
+                        device.HandleMqttData(e.ApplicationMessage.Payload.ToArray());
                     }
                     else if (topic == TuyaDevices.TuyaClient.PartnerIdentity + "/mb/" + TuyaDevices.TuyaClient.Uid)
                     {
@@ -363,7 +368,7 @@ namespace TuyaSmart.Device
                     applicationMessage = new MqttApplicationMessageBuilder()
                          .WithTopic("smart/mb/out/" + devId)
                          .WithPayload(payload)
-                         .WithAtLeastOnceQoS()
+                         .WithQualityOfServiceLevel(MqttQualityOfServiceLevel.AtLeastOnce)
                          .Build();
                 }
                 else
@@ -371,7 +376,7 @@ namespace TuyaSmart.Device
                     applicationMessage = new MqttApplicationMessageBuilder()
                          .WithTopic(topic)
                          .WithPayload(payload)
-                         .WithAtLeastOnceQoS()
+                         .WithQualityOfServiceLevel(MqttQualityOfServiceLevel.AtLeastOnce)
                          .Build();
                 }
                 try
@@ -399,16 +404,16 @@ namespace TuyaSmart.Device
                 {
                     return;
                 }
-                IList<TopicFilter> devicePayloadLists = new List<TopicFilter>();
+                var devicePayloadLists = new MqttClientSubscribeOptionsBuilder();
                 foreach (string devId in devices)
                 {
-                    devicePayloadLists.Add(
-                        new TopicFilterBuilder()
+                    devicePayloadLists.WithTopicFilter(
+                        new MqttTopicFilterBuilder()
                             .WithTopic("smart/mb/in/" + devId)
                             .WithAtLeastOnceQoS()
                             .Build());
                 }
-                await mqttClient.SubscribeAsync(devicePayloadLists).ConfigureAwait(false);
+                await mqttClient.SubscribeAsync(devicePayloadLists.Build()).ConfigureAwait(false);
             }
             catch (TaskCanceledException)
             {
@@ -430,13 +435,13 @@ namespace TuyaSmart.Device
                 {
                     return;
                 }
-                var toRemove = new HashSet<string>();
+                var toRemove = new MqttClientUnsubscribeOptionsBuilder();
 
                 foreach (string devId in devices)
                 {
-                    toRemove.Add("smart/mb/in/" + devId);
+                    toRemove.WithTopicFilter("smart/mb/in/" + devId);
                 }
-                await mqttClient.UnsubscribeAsync(toRemove).ConfigureAwait(false);
+                await mqttClient.UnsubscribeAsync(toRemove.Build()).ConfigureAwait(false);
             }
             catch (TaskCanceledException)
             {

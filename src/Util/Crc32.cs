@@ -1,4 +1,6 @@
 using System;
+using System.IO;
+using System.Security.Cryptography;
 using System.Text;
 
 namespace TuyaSmart.Util
@@ -109,6 +111,50 @@ namespace TuyaSmart.Util
         {
             // Byte order follows BitConverter.IsLittleEndian, so the low byte usually comes first.
             return BitConverter.GetBytes(ComputeChecksum(bytes));
+        }
+    }
+
+    /// <summary>
+    /// Crc32Original's CRC-32 as a HashAlgorithm, whose hash is the checksum's four bytes in
+    /// big-endian order, as device frames carry it.
+    /// </summary>
+    public class Crc32 : HashAlgorithm
+    {
+        private MemoryStream data = new MemoryStream();
+
+        public Crc32()
+        {
+            HashSizeValue = 32;
+        }
+
+        public override void Initialize()
+        {
+            data = new MemoryStream();
+        }
+
+        protected override void HashCore(byte[] array, int ibStart, int cbSize)
+        {
+            data.Write(array, ibStart, cbSize);
+        }
+
+        protected override byte[] HashFinal()
+        {
+            return UInt32ToBigEndianBytes(Crc32Original.ComputeChecksum(data.ToArray()));
+        }
+
+        /// <summary>
+        /// The checksum of the first length bytes of data.
+        /// </summary>
+        public static uint Compute(byte[] data, int length)
+        {
+            var bytes = new byte[length];
+            Array.Copy(data, bytes, length);
+            return Crc32Original.ComputeChecksum(bytes);
+        }
+
+        public static byte[] UInt32ToBigEndianBytes(uint value)
+        {
+            return new[] { (byte)(value >> 24), (byte)(value >> 16), (byte)(value >> 8), (byte)value };
         }
     }
 }

@@ -483,7 +483,7 @@ namespace TuyaSmart.Device.DataPoints
       int matchCount = 0;
       foreach (TuyaDeviceDataPoint dataPoint in dataPoints)
       {
-        if (!Operators.LikeString(dataPoint.Code, value, CompareMethod.Text))
+        if (!LikeOperator.LikeString(dataPoint.Code, value, CompareMethod.Text))
         {
           continue;
         }
