@@ -99,6 +99,11 @@ namespace TuyaSmart
 
             string cloudEndUrl = cloudEndUriTemplate.Replace("[REGION]", region);
             string hardwareEndUrl = hardwareEndUriTemplate.Replace("[REGION]", region);
+            if (ClientConfig.GetEndpoint() != null)
+            {
+                cloudEndUrl = ClientConfig.GetEndpoint().TrimEnd('/') + "/api.json";
+                hardwareEndUrl = ClientConfig.GetEndpoint().TrimEnd('/') + "/gw.json";
+            }
 
             HttpClient cloudClient = TuyaHttpClientFactory.GetInstance().GetDefaultClient(ClientConfig, new Uri(cloudEndUrl));
             HttpClient hardwareClient = TuyaHttpClientFactory.GetInstance().GetDefaultClient(ClientConfig, new Uri(hardwareEndUrl));

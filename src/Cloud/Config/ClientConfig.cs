@@ -22,6 +22,12 @@ namespace TuyaSmart.Cloud.Config
         /// </summary>
         private int maxConnections = 50;
 
+        /// <summary>
+        /// Base address, such as http://127.0.0.1:8080, that cloud calls go to instead of Tuya's
+        /// cloud; null, the default, for Tuya's own.
+        /// </summary>
+        private string endpoint = null;
+
         public void SetTimeout(TimeSpan timeout)
         {
             this.timeout = timeout;
@@ -50,6 +56,16 @@ namespace TuyaSmart.Cloud.Config
         public int GetMaxConnections()
         {
             return maxConnections;
+        }
+
+        public void SetEndpoint(string endpoint)
+        {
+            this.endpoint = endpoint;
+        }
+
+        public string GetEndpoint()
+        {
+            return endpoint;
         }
     }
 }

@@ -1,0 +1,41 @@
+// TuyaStandIn: a plain stand-in for Tuya's cloud, so that the TuyaSmart library can be run and
+// tested on one machine. Its own code, written from what the library sends and reads; it does not
+// reference the library. What it leaves out: it checks no request signature, keeps all its state in
+// memory in this one process, and answers only the api calls that the library makes.
+//
+//   dotnet run --project stubs/TuyaStandIn -- --data stubs/TuyaStandIn/sample-data.json --http 8080
+//
+// --data  the JSON data file: accounts, devices and the country list (see sample-data.json)
+// --http  the port of the cloud's /api.json and /gw.json on 127.0.0.1
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Threading;
+using System.Threading.Tasks;
+
+namespace TuyaStandIn
+{
+    public static class Program
+    {
+        public static async Task Main(string[] args)
+        {
+            var options = new Dictionary<string, string>();
+            for (int i = 0; i + 1 < args.Length; i += 2)
+            {
+                options[args[i].TrimStart('-')] = args[i + 1];
+            }
+            if (!options.ContainsKey("data") || !options.ContainsKey("http"))
+            {
+                Console.Error.WriteLine("usage: TuyaStandIn --data FILE --http PORT");
+                Environment.Exit(2);
+            }
+
+            var state = State.Load(File.ReadAllText(options["data"]));
+            var cloud = new Cloud(state, int.Parse(options["http"]));
+            cloud.Start();
+            Console.WriteLine("cloud listening on {0}", cloud.Address);
+
+            await Task.Delay(Timeout.Infinite).ConfigureAwait(false);
+        }
+    }
+}
