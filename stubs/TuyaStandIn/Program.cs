@@ -1,12 +1,13 @@
-// TuyaStandIn: a plain stand-in for Tuya's cloud, so that the TuyaSmart library can be run and
-// tested on one machine. Its own code, written from what the library sends and reads; it does not
+// TuyaStandIn: a plain stand-in for Tuya's cloud and its devices, so that the TuyaSmart library can
+// be run and tested on one machine. Its own code, written from what the library sends and reads; it does not
 // reference the library. What it leaves out: it checks no request signature, keeps all its state in
 // memory in this one process, and answers only the api calls that the library makes.
 //
 //   dotnet run --project stubs/TuyaStandIn -- --data stubs/TuyaStandIn/sample-data.json --http 8080
 //
-// --data  the JSON data file: accounts, devices and the country list (see sample-data.json)
-// --http  the port of the cloud's /api.json and /gw.json on 127.0.0.1
+// --data    the JSON data file: accounts, devices and the country list (see sample-data.json)
+// --http    the port of the cloud's /api.json and /gw.json on 127.0.0.1
+// --beacon  the UDP port that the devices send their beacons to on 127.0.0.1 (default 6666)
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -34,6 +35,7 @@ namespace TuyaStandIn
             var cloud = new Cloud(state, int.Parse(options["http"]));
             cloud.Start();
             Console.WriteLine("cloud listening on {0}", cloud.Address);
+            new Devices(state, int.Parse(options.GetValueOrDefault("beacon", "6666"))).Start();
 
             await Task.Delay(Timeout.Infinite).ConfigureAwait(false);
         }

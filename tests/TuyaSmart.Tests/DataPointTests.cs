@@ -1,4 +1,6 @@
+using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
 using Newtonsoft.Json;
 using TuyaSmart.Device.DataPoints;
@@ -43,6 +45,66 @@ namespace TuyaSmart.Tests
             command.NewValue = "All On";
             Assert.Equal("true", dataPoints[1].NewValue);
             Assert.Equal("true", dataPoints[2].NewValue);
+        }
+   
+        private static object Parsed(TuyaDeviceDataPoint dataPoint, string value)
+        {
+            return dataPoint.TryParse(value, out var result) ? result : "rejected";
+        }
+
+        [Fact]
+        public void ValuesEnumsAndBitmapsKeepToTheirSchema()
+        {
+            var dataPoints = Build();
+
+            Assert.Equal(10, Parsed(dataPoints[3], "10"));
+            Assert.Equal(1000, Parsed(dataPoints[3], "1000"));
+            Assert.Equal("rejected", Parsed(dataPoints[3], "0"));
+            Assert.Equal("rejected", Parsed(dataPoints[3], "1010"));
+            Assert.Equal("rejected", Parsed(dataPoints[3], "15"));
+
+            Assert.Equal("scene", Parsed(dataPoints[4], "scene"));
+            Assert.Equal("colour", Parsed(dataPoints[4], "1"));
+            Assert.Equal("rejected", Parsed(dataPoints[4], "3"));
+            Assert.Equal("rejected", Parsed(dataPoints[4], "music"));
+
+            Assert.Equal(7UL, Parsed(dataPoints[7], "7"));
+            Assert.Equal("rejected", Parsed(dataPoints[7], "8"));
+        }
+
+        [Fact]
+        public void ColoursExpandToFourteenCharacters()
+        {
+            var colour = Build()[5];
+
+            Assert.Equal("ff00000000ffff", Parsed(colour, "ff0000"));
+            Assert.Equal("00ff000055ffff", Parsed(colour, "00FF00").ToString().ToLowerInvariant());
+            Assert.Equal("00ffff00abffff", Parsed(colour, "00ffff00abffff"));
+            Assert.Equal("rejected", Parsed(colour, "ff00"));
+            Assert.Equal("rejected", Parsed(colour, "gg0000"));
+        }
+
+        private static string Schedule(params ScheduleEntry[] entries)
+        {
+            return TuyaDeviceScheduleDataPoint.BuildSchedule("normalTime", entries);
+        }
+
+        [Fact]
+        public void SchedulesAddAndRemoveEntries()
+        {
+            var dataPoints = Build();
+            var schedule = (TuyaDeviceScheduleDataPoint)dataPoints[6];
+            var morning = new ScheduleEntry { Days = ScheduleDays.Monday, StartTime = new HourMinute(7, 0), EndTime = new HourMinute(8, 0) };
+            var evening = new ScheduleEntry { Days = ScheduleDays.Friday, StartTime = new HourMinute(18, 0), EndTime = new HourMinute(22, 30) };
+
+            schedule.ProcessUpdate(null, "{+}" + Schedule(morning));
+            schedule.ProcessUpdate(null, "{+}" + Schedule(morning, evening));
+            Assert.Equal(Schedule(morning, evening), schedule.CurrentValue);
+            Assert.Equal(new[] { morning, evening }, schedule.Schedule);
+
+            schedule.ProcessUpdate(null, "{-}" + Schedule(morning));
+            Assert.Equal(Schedule(evening), schedule.CurrentValue);
+            Assert.Equal(Schedule(evening), Parsed(schedule, "{+}" + Schedule(evening)));
         }
     }
 }

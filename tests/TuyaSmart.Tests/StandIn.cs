@@ -6,7 +6,10 @@ using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Threading;
+using System.Threading.Tasks;
+using TuyaSmart.Cloud;
 using TuyaSmart.Cloud.Config;
+using TuyaSmart.Device;
 using Xunit;
 
 namespace TuyaSmart.Tests
@@ -26,13 +29,15 @@ namespace TuyaSmart.Tests
 
         public int HttpPort { get; } = FreePort();
 
+        public int BeaconPort { get; } = FreePort();
+
         public string Endpoint => "http://127.0.0.1:" + HttpPort;
 
         public StandIn()
         {
             var start = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true, UseShellExecute = false };
             foreach (var argument in new[] { Path.Combine(AppContext.BaseDirectory, "TuyaStandIn.dll"),
-                "--data", Path.Combine(AppContext.BaseDirectory, "sample-data.json"), "--http", HttpPort.ToString() })
+                "--data", Path.Combine(AppContext.BaseDirectory, "sample-data.json"), "--http", HttpPort.ToString(), "--beacon", BeaconPort.ToString() })
             {
                 start.ArgumentList.Add(argument);
             }
@@ -70,11 +75,42 @@ namespace TuyaSmart.Tests
             }
         }
 
+        /// <summary>
+        /// Device ids in the sample data: a plug with two switches, and a colour light.
+        /// </summary>
+        public const string Plug = "plug00000000000000a1", Bulb = "bulb00000000000000b2";
+
         public TuyaClient Client(TuyaCredentials credentials)
         {
             var config = new ClientConfig();
             config.SetEndpoint(Endpoint);
             return new TuyaClient(TuyaClient.AccessKeyTypeEnum.Cloud, "testAccessId", "testAccessKey", "us", "testDevice", credentials, config, null);
+        }
+
+        /// <summary>
+        /// A TuyaDevices of the sample account that listens for the stand-in's beacons, with no
+        /// MQTT broker.
+        /// </summary>
+        public TuyaDevices Devices()
+        {
+            var devices = new TuyaDevices(Client(new TuyaEmailCredentials(1, "user@example.com", "secret")), CancellationToken.None);
+            devices.TuyaNetwork.UdpBeaconPort = BeaconPort;
+            devices.TuyaNetwork.MqttServer = "127.0.0.1";
+            devices.TuyaNetwork.MqttPort = FreePort();
+            return devices;
+        }
+
+        /// <summary>
+        /// Waits until the condition holds, for at most the given number of seconds.
+        /// </summary>
+        public static async Task Until(Func<bool> condition, int seconds = 20)
+        {
+            var until = DateTime.UtcNow.AddSeconds(seconds);
+            while (!condition())
+            {
+                Assert.True(DateTime.UtcNow < until, "timed out");
+                await Task.Delay(100);
+            }
         }
 
         public static int FreePort()
@@ -89,6 +125,7 @@ namespace TuyaSmart.Tests
         public void Dispose()
         {
             process.Kill(true);
+            process.WaitForExit();
             process.Dispose();
         }
     }
