@@ -1,12 +1,14 @@
-// TuyaStandIn: a plain stand-in for Tuya's cloud and its devices, so that the TuyaSmart library can
-// be run and tested on one machine. Its own code, written from what the library sends and reads; it does not
-// reference the library. What it leaves out: it checks no request signature, keeps all its state in
-// memory in this one process, and answers only the api calls that the library makes.
+// TuyaStandIn: a plain stand-in for Tuya's cloud, its MQTT broker and its devices, so that the
+// TuyaSmart library can be run and tested on one machine. Its own code, written from what the
+// library sends and reads; it does not reference the library. What it leaves out: it checks no
+// request signature and no MQTT login, keeps all its state in memory in this one process, answers
+// only the calls that the library makes, and plays each device plainly.
 //
-//   dotnet run --project stubs/TuyaStandIn -- --data stubs/TuyaStandIn/sample-data.json --http 8080
+//   dotnet run --project stubs/TuyaStandIn -- --data stubs/TuyaStandIn/sample-data.json --http 8080 --mqtt 1883
 //
 // --data    the JSON data file: accounts, devices and the country list (see sample-data.json)
 // --http    the port of the cloud's /api.json and /gw.json on 127.0.0.1
+// --mqtt    the port of the MQTT broker on 127.0.0.1 (no broker without it)
 // --beacon  the UDP port that the devices send their beacons to on 127.0.0.1 (default 6666)
 using System;
 using System.Collections.Generic;
@@ -35,6 +37,11 @@ namespace TuyaStandIn
             var cloud = new Cloud(state, int.Parse(options["http"]));
             cloud.Start();
             Console.WriteLine("cloud listening on {0}", cloud.Address);
+            if (options.ContainsKey("mqtt"))
+            {
+                await new Broker(state, int.Parse(options["mqtt"])).StartAsync().ConfigureAwait(false);
+                Console.WriteLine("mqtt broker listening on 127.0.0.1:{0}", options["mqtt"]);
+            }
             new Devices(state, int.Parse(options.GetValueOrDefault("beacon", "6666"))).Start();
 
             await Task.Delay(Timeout.Infinite).ConfigureAwait(false);

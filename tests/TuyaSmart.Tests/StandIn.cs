@@ -31,13 +31,26 @@ namespace TuyaSmart.Tests
 
         public int BeaconPort { get; } = FreePort();
 
+        public int MqttPort { get; } = FreePort();
+
+        public int LineCount
+        {
+            get
+            {
+                lock (lines)
+                {
+                    return lines.Count;
+                }
+            }
+        }
+
         public string Endpoint => "http://127.0.0.1:" + HttpPort;
 
         public StandIn()
         {
             var start = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true, UseShellExecute = false };
             foreach (var argument in new[] { Path.Combine(AppContext.BaseDirectory, "TuyaStandIn.dll"),
-                "--data", Path.Combine(AppContext.BaseDirectory, "sample-data.json"), "--http", HttpPort.ToString(), "--beacon", BeaconPort.ToString() })
+                "--data", Path.Combine(AppContext.BaseDirectory, "sample-data.json"), "--http", HttpPort.ToString(), "--beacon", BeaconPort.ToString(), "--mqtt", MqttPort.ToString() })
             {
                 start.ArgumentList.Add(argument);
             }
@@ -55,16 +68,17 @@ namespace TuyaSmart.Tests
         }
 
         /// <summary>
-        /// The first line printed that contains the text, waiting for it if need be.
+        /// The first line printed, from the given line on, that contains the text, waiting for it
+        /// if need be.
         /// </summary>
-        public string WaitForLine(string text)
+        public string WaitForLine(string text, int from = 0)
         {
             var until = DateTime.UtcNow.AddSeconds(20);
             lock (lines)
             {
                 while (true)
                 {
-                    var line = lines.FirstOrDefault(l => l.Contains(text));
+                    var line = lines.Skip(from).FirstOrDefault(l => l.Contains(text));
                     if (line != null)
                     {
                         return line;
@@ -88,15 +102,15 @@ namespace TuyaSmart.Tests
         }
 
         /// <summary>
-        /// A TuyaDevices of the sample account that listens for the stand-in's beacons, with no
-        /// MQTT broker.
+        /// A TuyaDevices of the sample account whose listener hears either the stand-in's beacons or
+        /// its MQTT broker.
         /// </summary>
-        public TuyaDevices Devices()
+        public TuyaDevices Devices(bool mqtt = false)
         {
             var devices = new TuyaDevices(Client(new TuyaEmailCredentials(1, "user@example.com", "secret")), CancellationToken.None);
-            devices.TuyaNetwork.UdpBeaconPort = BeaconPort;
+            devices.TuyaNetwork.UdpBeaconPort = mqtt ? FreePort() : BeaconPort;
             devices.TuyaNetwork.MqttServer = "127.0.0.1";
-            devices.TuyaNetwork.MqttPort = FreePort();
+            devices.TuyaNetwork.MqttPort = mqtt ? MqttPort : FreePort();
             return devices;
         }
 

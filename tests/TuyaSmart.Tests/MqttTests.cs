@@ -1,0 +1,102 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Threading;
+using System.Threading.Tasks;
+using Newtonsoft.Json.Linq;
+using TuyaSmart.Device;
+using TuyaSmart.Device.DataPoints;
+using Xunit;
+
+namespace TuyaSmart.Tests
+{
+    [Collection("StandIn")]
+    public class MqttTests : IClassFixture<StandIn>
+    {
+        private readonly StandIn standIn;
+
+        public MqttTests(StandIn standIn)
+        {
+            this.standIn = standIn;
+        }
+
+        /// <summary>
+        /// Starts the listener and waits until it has subscribed to the device's topic.
+        /// </summary>
+        private TuyaDevice Listen(TuyaDevices devices, string id)
+        {
+            var from = standIn.LineCount;
+            devices.TuyaNetwork.StartListener();
+            standIn.WaitForLine("subscribed smart/mb/in/" + id, from);
+            return devices.GetDeviceById(id);
+        }
+
+        [Fact]
+        public async Task WithoutTcpCommandsGoOverMqttAndTheAnswerReachesTheDataPoints()
+        {
+            using var devices = standIn.Devices(mqtt: true);
+            await devices.TuyaClient.UserLogin();
+            var list = JObject.Parse((await devices.TuyaClient.GetDeviceList()).GetRawJson())["result"];
+            list["devices"].Single(d => (string)d["devId"] == StandIn.Plug)["dps"]["2"] = true;
+            await devices.SyncDevices(list.ToString());
+            var plug = Listen(devices, StandIn.Plug);
+            Assert.True(plug.IsMqttOnline);
+            Assert.False(plug.IsTcpOnline);
+            var changes = new List<Tuple<int, object, object>>();
+            devices.DeviceChangedEvent += (s, e) => { lock (changes) changes.AddRange(e); };
+
+            plug.TuyaDeviceDataPoints[1].NewValue = true;
+            Assert.Equal((true, 1), await plug.ApplyDataPoints(TuyaDeviceApplyDataPointsEnum.Changed));
+
+            await StandIn.Until(() => { lock (changes) return changes.Any(c => c.Item1 == 2 && false.Equals(c.Item2)); });
+            var dps = JObject.Parse((await devices.TuyaClient.GetDeviceData(StandIn.Plug)).GetRawJson())["result"]["dps"];
+            Assert.True((bool)dps["1"]);
+        }
+
+        [Fact]
+        public async Task RequestUpdateEndsInTheUpdateInfoBeingReset()
+        {
+            using var devices = standIn.Devices(mqtt: true);
+            await devices.SyncDevices();
+            var plug = Listen(devices, StandIn.Plug);
+            var syncs = 0;
+            devices.DevicesSynchronized += (s, e) => Interlocked.Increment(ref syncs);
+
+            var from = standIn.LineCount;
+            Assert.True(await plug.RequestUpdate());
+            Assert.Equal(TuyaDeviceUpgradeStatus.UPGRADING, plug.HasUpdates);
+            standIn.WaitForLine("mqtt " + StandIn.Plug + ": protocol 15", from);
+
+            await StandIn.Until(() => syncs > 0 && plug.HasUpdates != TuyaDeviceUpgradeStatus.UPGRADING);
+            Assert.Equal(TuyaDeviceUpgradeStatus.NO_UPGRADE, plug.HasUpdates);
+        }
+
+        [Fact]
+        public async Task FactoryResetTakesTheDeviceOfflineAndThenRemovesIt()
+        {
+            using var devices = standIn.Devices(mqtt: true);
+            await devices.SyncDevices();
+            var bulb = Listen(devices, StandIn.Bulb);
+            var removed = new List<string>();
+            devices.DevicesRemoved += (s, e) => { lock (removed) removed.AddRange(e); };
+
+            Assert.True(await bulb.RequestFactoryReset());
+
+            await StandIn.Until(() => !bulb.IsMqttOnline);
+            await StandIn.Until(() => { lock (removed) return removed.Contains(StandIn.Bulb); }, 40);
+            Assert.Null(devices.GetDeviceById(StandIn.Bulb));
+        }
+
+        [Fact]
+        public async Task WithoutABrokerUpdateAndResetRequestsFail()
+        {
+            using var devices = standIn.Devices();
+            await devices.SyncDevices();
+            var plug = devices.GetDeviceById(StandIn.Plug);
+
+            Assert.False(await plug.RequestUpdate());
+            Assert.False(await plug.RequestFactoryReset());
+            Assert.False(await plug.RequestWifiReset());
+        }
+    }
+}
