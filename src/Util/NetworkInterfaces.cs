@@ -1,3 +1,4 @@
+using System;
 using System.Net;
 using System.Net.Sockets;
 using System.Net.NetworkInformation;
@@ -42,8 +43,8 @@ namespace TuyaSmart.Util
         }
 
         /// <summary>
-        /// Returns the first non-transient IPv4 address. Returns null for a null interface or when
-        /// there is no such address.
+        /// Returns the first non-transient IPv4 address (only Windows tells which addresses are
+        /// transient). Returns null for a null interface or when there is no such address.
         /// </summary>
         public static IPAddress GetDefaultIPV4Address(NetworkInterface intf)
         {
@@ -54,7 +55,7 @@ namespace TuyaSmart.Util
             {
                 if (unicastAddressInfo.Address.AddressFamily != AddressFamily.InterNetwork)
                     continue;
-                if (unicastAddressInfo.IsTransient)
+                if (OperatingSystem.IsWindows() && unicastAddressInfo.IsTransient)
                     continue;
 
                 return unicastAddressInfo.Address;

@@ -24,13 +24,13 @@ namespace TuyaStandIn
         private readonly MqttServer server;
         private long sequence;
 
-        public Broker(State state, int port)
+        public Broker(State state, string host, int port)
         {
             this.state = state;
             var factory = new MqttServerFactory();
             server = factory.CreateMqttServer(factory.CreateServerOptionsBuilder()
                 .WithDefaultEndpoint()
-                .WithDefaultEndpointBoundIPAddress(IPAddress.Loopback)
+                .WithDefaultEndpointBoundIPAddress(IPAddress.Parse(host))
                 .WithDefaultEndpointPort(port)
                 .Build());
             server.ClientSubscribedTopicAsync += e =>

@@ -21,10 +21,10 @@ namespace TuyaStandIn
 
         public string Address { get; }
 
-        public Cloud(State state, int port)
+        public Cloud(State state, string host, int port)
         {
             this.state = state;
-            Address = "http://127.0.0.1:" + port + "/";
+            Address = "http://" + host + ":" + port + "/";
             listener.Prefixes.Add(Address);
         }
 

@@ -6,10 +6,13 @@
 //
 //   dotnet run --project stubs/TuyaStandIn -- --data stubs/TuyaStandIn/sample-data.json --http 8080 --mqtt 1883
 //
-// --data    the JSON data file: accounts, devices and the country list (see sample-data.json)
-// --http    the port of the cloud's /api.json and /gw.json on 127.0.0.1
-// --mqtt    the port of the MQTT broker on 127.0.0.1 (no broker without it)
-// --beacon  the UDP port that the devices send their beacons to on 127.0.0.1 (default 6666)
+// --data          the JSON data file: accounts, devices and the country list (see sample-data.json)
+// --http          the port of the cloud's /api.json and /gw.json
+// --mqtt          the port of the MQTT broker (no broker without it)
+// --host          the address that the cloud and the broker listen on (default 127.0.0.1)
+// --beacon        the UDP port that the devices send their beacons to on 127.0.0.1 (default 6666)
+// --registration  "on": listen for devices being set up on Wi-Fi, on all addresses, which only a
+//                 try in network namespaces of its own should do (see the README)
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -34,15 +37,20 @@ namespace TuyaStandIn
             }
 
             var state = State.Load(File.ReadAllText(options["data"]));
-            var cloud = new Cloud(state, int.Parse(options["http"]));
+            var host = options.GetValueOrDefault("host", "127.0.0.1");
+            var cloud = new Cloud(state, host, int.Parse(options["http"]));
             cloud.Start();
             Console.WriteLine("cloud listening on {0}", cloud.Address);
             if (options.ContainsKey("mqtt"))
             {
-                await new Broker(state, int.Parse(options["mqtt"])).StartAsync().ConfigureAwait(false);
-                Console.WriteLine("mqtt broker listening on 127.0.0.1:{0}", options["mqtt"]);
+                await new Broker(state, host, int.Parse(options["mqtt"])).StartAsync().ConfigureAwait(false);
+                Console.WriteLine("mqtt broker listening on {0}:{1}", host, options["mqtt"]);
             }
             new Devices(state, int.Parse(options.GetValueOrDefault("beacon", "6666"))).Start();
+            if (options.GetValueOrDefault("registration") == "on")
+            {
+                new Registration(state).Start();
+            }
 
             await Task.Delay(Timeout.Infinite).ConfigureAwait(false);
         }
