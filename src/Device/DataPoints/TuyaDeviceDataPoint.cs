@@ -221,7 +221,7 @@ namespace TuyaSmart.Device.DataPoints
       this.CurrentValue = result;
       // This stamp starts the window in which reported changes are ignored in ProcessUpdate.
       this.CurrentValueLastChanged = DateTime.UtcNow;
-      Console.WriteLine("TuyaID:{0} DP:1{1} Changing from {2} to {3}", tuyaDevice.Id, this.DataPointIndex, previousValue, result);
+      Console.WriteLine("TuyaID:{0} DP:{1} Changing from {2} to {3}", tuyaDevice.Id, this.DataPointIndex, previousValue, result);
       return (true, result, previousValue);
     }
     /// <summary>
