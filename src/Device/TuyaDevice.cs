@@ -386,31 +386,13 @@ namespace TuyaSmart.Device
         }
 
         /// <summary>
-        /// Builds a device from one entry of the cloud's device list. Its IP address is not known
-        /// yet; a beacon gives it later.
+        /// Builds a device from one entry of the cloud's device list, which holds its schema as
+        /// product info does. It speaks protocol 3.1, and its IP address is not known yet; a
+        /// beacon gives it later.
         /// </summary>
         internal TuyaDevice(TuyaDevices tuyaDevices, Dictionary<string, dynamic> deviceInfo)
-            : this()
+            : this(tuyaDevices, deviceInfo, deviceInfo, "3.1", null)
         {
-            this.TuyaDevices = tuyaDevices;
-
-            this.Id = deviceInfo["devId"];
-            this.Name = deviceInfo.ContainsKey("name") ? deviceInfo["name"].ToString().Trim() : string.Empty;
-            this.ProductId = deviceInfo["productId"];
-            this.LocalKey = deviceInfo["localKey"];
-
-            if (deviceInfo.ContainsKey("verSw"))
-            {
-                this.SoftwareVersion = deviceInfo["verSw"];
-            }
-
-            if (deviceInfo.ContainsKey("schemaInfo") && deviceInfo["schemaInfo"].ContainsKey("schema"))
-            {
-                this.DeviceSchema = deviceInfo["schemaInfo"]["schema"];
-                TuyaDeviceDataPoint.ProcessSchema(deviceInfo["schemaInfo"], this.TuyaDeviceDataPoints);
-            }
-
-            ProcessInitialUpdates(deviceInfo);
         }
 
         private void ProcessInitialUpdates(Dictionary<string, dynamic> deviceInfo)

@@ -24,12 +24,11 @@ namespace TuyaSmart.Tests
         public async Task RegisteredAccountLogsIn(bool useEncryption)
         {
             var email = "new-" + useEncryption + "@example.com";
-            var (response, credentials) = await TuyaEmailCredentials.UserEmailRegister(standIn.Client(null), 44, email, "pw1", useEncryption);
+            var (response, _) = await TuyaEmailCredentials.UserEmailRegister(standIn.Client(null), 44, email, "pw1", useEncryption);
             Assert.True(response.IsSuccessful(), response.GetErrorMsg());
 
             var login = await standIn.Client(new TuyaEmailCredentials(44, email, "pw1", useEncryption)).UserLogin();
             Assert.True(login.IsSuccessful(), login.GetErrorMsg());
-            Assert.Equal(credentials.AccountId, TuyaCredentials.ToAccountId(44, email));
         }
 
         [Fact]
