@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
-using Newtonsoft.Json.Linq;
 using TuyaSmart.Device;
 using TuyaSmart.Device.DataPoints;
 using Xunit;
@@ -32,20 +31,11 @@ namespace TuyaSmart.Tests
             return device;
         }
 
-        private async Task<JToken> StandInDps(TuyaDevices devices, string id)
-        {
-            var response = await devices.TuyaClient.GetDeviceData(id);
-            return JObject.Parse(response.GetRawJson())["result"]["dps"];
-        }
-
         [Fact]
         public async Task BeaconGivesAKnownDeviceItsAddressAndItsTcpStatusComesIn()
         {
             using var devices = standIn.Devices();
-            await devices.TuyaClient.UserLogin();
-            var list = JObject.Parse((await devices.TuyaClient.GetDeviceList()).GetRawJson())["result"];
-            list["devices"].Single(d => (string)d["devId"] == StandIn.Plug)["dps"]["1"] = true;
-            Assert.True((await devices.SyncDevices(list.ToString())).Item1);
+            await StandIn.SyncWithOneDataPointTrue(devices, StandIn.Plug, "1");
             var plug = devices.GetDeviceById(StandIn.Plug);
             Assert.Null(plug.IpAddress);
             Assert.False(plug.IsConnected);
@@ -74,12 +64,12 @@ namespace TuyaSmart.Tests
             points[19].NewValue = 5;
             Assert.Null(points[19].NewValue);
             Assert.Equal((true, 1), await plug.ApplyDataPoints(TuyaDeviceApplyDataPointsEnum.Changed));
-            await StandIn.Until(() => (int)StandInDps(devices, StandIn.Plug).Result["9"] == 60);
-            Assert.Equal(0, (int)(await StandInDps(devices, StandIn.Plug))["19"]);
+            await StandIn.Until(() => (int)StandIn.Dps(devices, StandIn.Plug).Result["9"] == 60);
+            Assert.Equal(0, (int)(await StandIn.Dps(devices, StandIn.Plug))["19"]);
 
             points[int.MinValue].NewValue = "All On";
             Assert.Equal((true, 2), await plug.ApplyDataPoints(TuyaDeviceApplyDataPointsEnum.Changed));
-            await StandIn.Until(() => (bool)StandInDps(devices, StandIn.Plug).Result["1"] && (bool)StandInDps(devices, StandIn.Plug).Result["2"]);
+            await StandIn.Until(() => (bool)StandIn.Dps(devices, StandIn.Plug).Result["1"] && (bool)StandIn.Dps(devices, StandIn.Plug).Result["2"]);
             Assert.Equal(true, points[2].CurrentValue);
 
             Assert.Equal((true, 4), await plug.ApplyDataPoints(TuyaDeviceApplyDataPointsEnum.All));

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
-using Newtonsoft.Json.Linq;
 using TuyaSmart.Device;
 using TuyaSmart.Device.DataPoints;
 using Xunit;
@@ -35,10 +34,7 @@ namespace TuyaSmart.Tests
         public async Task WithoutTcpCommandsGoOverMqttAndTheAnswerReachesTheDataPoints()
         {
             using var devices = standIn.Devices(mqtt: true);
-            await devices.TuyaClient.UserLogin();
-            var list = JObject.Parse((await devices.TuyaClient.GetDeviceList()).GetRawJson())["result"];
-            list["devices"].Single(d => (string)d["devId"] == StandIn.Plug)["dps"]["2"] = true;
-            await devices.SyncDevices(list.ToString());
+            await StandIn.SyncWithOneDataPointTrue(devices, StandIn.Plug, "2");
             var plug = Listen(devices, StandIn.Plug);
             Assert.True(plug.IsMqttOnline);
             Assert.False(plug.IsTcpOnline);
@@ -49,8 +45,7 @@ namespace TuyaSmart.Tests
             Assert.Equal((true, 1), await plug.ApplyDataPoints(TuyaDeviceApplyDataPointsEnum.Changed));
 
             await StandIn.Until(() => { lock (changes) return changes.Any(c => c.Item1 == 2 && false.Equals(c.Item2)); });
-            var dps = JObject.Parse((await devices.TuyaClient.GetDeviceData(StandIn.Plug)).GetRawJson())["result"]["dps"];
-            Assert.True((bool)dps["1"]);
+            Assert.True((bool)(await StandIn.Dps(devices, StandIn.Plug))["1"]);
         }
 
         [Fact]

@@ -7,6 +7,7 @@ using System.Net;
 using System.Net.Sockets;
 using System.Threading;
 using System.Threading.Tasks;
+using Newtonsoft.Json.Linq;
 using TuyaSmart.Cloud;
 using TuyaSmart.Cloud.Config;
 using TuyaSmart.Device;
@@ -112,6 +113,26 @@ namespace TuyaSmart.Tests
             devices.TuyaNetwork.MqttServer = "127.0.0.1";
             devices.TuyaNetwork.MqttPort = mqtt ? MqttPort : FreePort();
             return devices;
+        }
+
+        /// <summary>
+        /// The device's data points as the stand-in's cloud tells them.
+        /// </summary>
+        public static async Task<JToken> Dps(TuyaDevices devices, string id)
+        {
+            return JObject.Parse((await devices.TuyaClient.GetDeviceData(id)).GetRawJson())["result"]["dps"];
+        }
+
+        /// <summary>
+        /// Logs in and syncs from the cloud's device list, in which one data point of the device
+        /// is set to true, so that the local copy differs from the device there.
+        /// </summary>
+        public static async Task SyncWithOneDataPointTrue(TuyaDevices devices, string id, string dataPoint)
+        {
+            await devices.TuyaClient.UserLogin();
+            var list = JObject.Parse((await devices.TuyaClient.GetDeviceList()).GetRawJson())["result"];
+            list["devices"].Single(d => (string)d["devId"] == id)["dps"][dataPoint] = true;
+            Assert.True((await devices.SyncDevices(list.ToString())).Item1);
         }
 
         /// <summary>
