@@ -476,7 +476,12 @@ namespace TuyaSmart.Device
                 ISet<string> deviceIdsFetch = GetDeviceIds();
                 foreach (string deviceId in deviceIdsFetch)
                 {
-                    if (!localDevices.Contains(deviceId)) //new device
+                    bool upgradeInfoReset;
+                    lock (upgradeInfos)
+                    {
+                        upgradeInfoReset = !upgradeInfosTimeStamps.ContainsKey(deviceId);
+                    }
+                    if (!localDevices.Contains(deviceId) || upgradeInfoReset) //new device, or its upgrade info was reset or never fetched
                     {
                         await GetDeviceUpgradeTask(deviceId).ConfigureAwait(continueOnCapturedContext: false);
                     }

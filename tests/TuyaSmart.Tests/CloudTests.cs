@@ -88,7 +88,7 @@ namespace TuyaSmart.Tests
 
             var list = (Dictionary<string, object>)(await client.GetDeviceList()).GetResult();
             var ids = ((List<Dictionary<string, object>>)list["devices"]).Select(d => d["devId"].ToString()).ToList();
-            Assert.Equal(new[] { "plug00000000000000a1", "bulb00000000000000b2" }, ids);
+            Assert.Equal(new[] { "plug00000000000000a1", "bulb00000000000000b2", "plug00000000000000d4" }, ids);
 
             var device = (Dictionary<string, object>)(await client.GetDeviceData("bulb00000000000000b2")).GetResult();
             Assert.Equal("Hall light", device["name"]);
@@ -102,7 +102,7 @@ namespace TuyaSmart.Tests
 
             Assert.True((await client.RequestDeviceReset("plug00000000000000a1")).IsSuccessful());
             list = (Dictionary<string, object>)(await client.GetDeviceList()).GetResult();
-            Assert.Single((List<Dictionary<string, object>>)list["devices"]);
+            Assert.Equal(2, ((List<Dictionary<string, object>>)list["devices"]).Count);
             Assert.False((await client.GetDeviceData("plug00000000000000a1")).IsSuccessful());
         }
     }

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using System.Threading;
 using System.Threading.Tasks;
 using TuyaSmart.Device;
 using TuyaSmart.Device.DataPoints;
@@ -53,17 +52,16 @@ namespace TuyaSmart.Tests
         {
             using var devices = standIn.Devices(mqtt: true);
             await devices.SyncDevices();
-            var plug = Listen(devices, StandIn.Plug);
-            var syncs = 0;
-            devices.DevicesSynchronized += (s, e) => Interlocked.Increment(ref syncs);
+            var bulb = Listen(devices, StandIn.Bulb);
+            await StandIn.Until(() => bulb.HasUpdates == TuyaDeviceUpgradeStatus.HAS_UPGRADE);
 
             var from = standIn.LineCount;
-            Assert.True(await plug.RequestUpdate());
-            Assert.Equal(TuyaDeviceUpgradeStatus.UPGRADING, plug.HasUpdates);
-            standIn.WaitForLine("mqtt " + StandIn.Plug + ": protocol 15", from);
+            Assert.True(await bulb.RequestUpdate());
+            Assert.Equal(TuyaDeviceUpgradeStatus.UPGRADING, bulb.HasUpdates);
+            standIn.WaitForLine("mqtt " + StandIn.Bulb + ": protocol 15", from);
 
-            await StandIn.Until(() => syncs > 0 && plug.HasUpdates != TuyaDeviceUpgradeStatus.UPGRADING);
-            Assert.Equal(TuyaDeviceUpgradeStatus.NO_UPGRADE, plug.HasUpdates);
+            // the update's MQTT message resets the upgrade info, and the sync that follows fetches it again
+            await StandIn.Until(() => bulb.HasUpdates == TuyaDeviceUpgradeStatus.NO_UPGRADE);
         }
 
         [Fact]
@@ -71,15 +69,15 @@ namespace TuyaSmart.Tests
         {
             using var devices = standIn.Devices(mqtt: true);
             await devices.SyncDevices();
-            var bulb = Listen(devices, StandIn.Bulb);
+            var porch = Listen(devices, StandIn.Porch);
             var removed = new List<string>();
             devices.DevicesRemoved += (s, e) => { lock (removed) removed.AddRange(e); };
 
-            Assert.True(await bulb.RequestFactoryReset());
+            Assert.True(await porch.RequestFactoryReset());
 
-            await StandIn.Until(() => !bulb.IsMqttOnline);
-            await StandIn.Until(() => { lock (removed) return removed.Contains(StandIn.Bulb); }, 40);
-            Assert.Null(devices.GetDeviceById(StandIn.Bulb));
+            await StandIn.Until(() => !porch.IsMqttOnline);
+            await StandIn.Until(() => { lock (removed) return removed.Contains(StandIn.Porch); }, 40);
+            Assert.Null(devices.GetDeviceById(StandIn.Porch));
         }
 
         [Fact]

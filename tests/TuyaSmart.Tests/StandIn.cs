@@ -91,9 +91,10 @@ namespace TuyaSmart.Tests
         }
 
         /// <summary>
-        /// Device ids in the sample data: a plug with two switches, and a colour light.
+        /// Device ids in the sample data: a plug with two switches, a colour light with an update
+        /// ready, and a plug without a LAN address.
         /// </summary>
-        public const string Plug = "plug00000000000000a1", Bulb = "bulb00000000000000b2";
+        public const string Plug = "plug00000000000000a1", Bulb = "bulb00000000000000b2", Porch = "plug00000000000000d4";
 
         public TuyaClient Client(TuyaCredentials credentials)
         {

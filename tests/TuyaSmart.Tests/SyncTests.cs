@@ -29,7 +29,7 @@ namespace TuyaSmart.Tests
             devices.DevicesRemoved += (s, e) => removed.AddRange(e);
 
             Assert.True((await devices.SyncDevices()).Item1);
-            Assert.Equal(new[] { StandIn.Bulb, StandIn.Plug }, added.OrderBy(id => id));
+            Assert.Equal(new[] { StandIn.Bulb, StandIn.Plug, StandIn.Porch }, added.OrderBy(id => id));
             var bulb = devices.GetDeviceById(StandIn.Bulb);
             Assert.Equal("Hall light", bulb.Name);
             Assert.Equal("white", bulb.TuyaDeviceDataPoints[21].CurrentValue);
