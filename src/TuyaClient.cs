@@ -700,13 +700,12 @@ namespace TuyaSmart
             RegistrationLogLine?.Invoke(this, string.Format("Waiting for up to three minutes for devices to register with Tuya cloud."));
             DateTime utcStart = DateTime.UtcNow;
             HashSet<string> alreadyFoundDevices = new HashSet<string>();
-            // The || splits the condition into two branches. The first runs while not cancelled,
-            // under 180 seconds have passed and no key is waiting. The second runs whenever a key
-            // other than X is pressed, even after the time limit or after cancellation. Reading
-            // the key here uses it up, so it never reaches WaitForNetworkChange.
+            // The loop runs while not cancelled, under 180 seconds have passed and no X has been
+            // pressed. A waiting key is read only then; reading it uses it up, so it never
+            // reaches WaitForNetworkChange.
             while (!cancellationToken.IsCancellationRequested &&
-                    ((Math.Abs((DateTime.UtcNow - utcStart).TotalSeconds) < 180) && !Console.KeyAvailable) ||
-                    (Console.KeyAvailable && Console.ReadKey(true).Key != ConsoleKey.X))
+                    (Math.Abs((DateTime.UtcNow - utcStart).TotalSeconds) < 180) &&
+                    (!Console.KeyAvailable || Console.ReadKey(true).Key != ConsoleKey.X))
             {
                 ResponseMessage response = await MobileDeviceListToken(token).ConfigureAwait(false);
                 if (!response.IsSuccessful())
@@ -923,7 +922,7 @@ namespace TuyaSmart
             }
             else
             {
-                FormUrlEncodedContent content = new FormUrlEncodedContent(new[]
+                using FormUrlEncodedContent content = new FormUrlEncodedContent(new[]
                 {
                     new KeyValuePair<string, string>("postData", postData),
                 });
@@ -938,6 +937,10 @@ namespace TuyaSmart
             catch (Exception e)
             {
                return ResponseMessage.GetErrorResponse("Exception", e.Message);
+            }
+            finally
+            {
+                httpResponseMessage.Dispose();
             }
         }
 

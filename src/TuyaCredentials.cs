@@ -117,20 +117,19 @@ namespace TuyaSmart {
     * */
     public string Region {
       get {
-        // Country code 1 always maps to the "us" server whatever the local time zone is.
+        // Country code 1 always maps to the "us" server.
         if (this.CountryCode == 1) {
           return "us";
         }
 
-        // Other countries are placed by the local machine's time zone name, not by the country
-        // code.
-        var timeZone = System.TimeZoneInfo.Local;
+        // Other countries are placed by the first digit of their country code, the world zone:
+        // 3 and 4 are Europe, 8 and 9 Asia.
+        var zone = this.CountryCode.ToString()[0];
 
-        // Note: Checks passed are in Lowercase
-        if (timeZone.StandardName.ToLower().Contains("asia")) {
+        if (zone == '8' || zone == '9') {
           return "cn";
         }
-        else if (timeZone.StandardName.ToLower().Contains("europe")) {
+        else if (zone == '3' || zone == '4') {
           return "de";
         }
         else {

@@ -74,14 +74,14 @@ namespace TuyaSmart.Cloud
                 }
                 response.SetResult(tokenResponse);
 
-                // Only a successful registration sets the client's credentials; these always use
-                // the default encryption setting, not the useEncryption argument.
-                var creds = new TuyaEmailCredentials(countryCode, email, password);
+                // Only a successful registration sets the client's credentials, with the
+                // useEncryption argument.
+                var creds = new TuyaEmailCredentials(countryCode, email, password, useEncryption);
                 client.SetCredentials(creds);
             }
             // Credentials are returned even when the request failed, so callers must check the
             // response before using them.
-            return (response, new TuyaEmailCredentials(countryCode, email, password));
+            return (response, new TuyaEmailCredentials(countryCode, email, password, useEncryption));
         }
 
         #endregion Static Methods

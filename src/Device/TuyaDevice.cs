@@ -365,10 +365,7 @@ namespace TuyaSmart.Device
             // optional since only some device info includes it
             if (deviceInfo.ContainsKey("schemaInfo") && deviceInfo["schemaInfo"].ContainsKey("schema"))
             {
-                // The schema is read from productInfo even though the check above looks at
-                // deviceInfo. productInfo must therefore have "schemaInfo", which line 373
-                // requires anyway.
-                this.DeviceSchema = productInfo["schemaInfo"]["schema"];
+                this.DeviceSchema = deviceInfo["schemaInfo"]["schema"];
             }
 
             // optional
@@ -427,9 +424,9 @@ namespace TuyaSmart.Device
 
         public override bool Equals(object obj)
         {
-            // Comparing Id to obj works when obj is a string id. Another TuyaDevice goes through
-            // the typed overload only when the static type is TuyaDevice.
-            return Id.Equals(obj);
+            // Another TuyaDevice is compared by its Id; any other obj is compared with Id itself, so
+            // a string id matches too.
+            return obj is TuyaDevice device ? Equals(device) : Id.Equals(obj);
         }
 
         public bool Equals(TuyaDevice obj)
@@ -800,13 +797,12 @@ namespace TuyaSmart.Device
             DateTime currentTimeUtc = DateTime.UtcNow;
 
             // Requests are throttled to one per 180 s, matching the window in HasUpdates. The
-            // stamp is set before sending, so a failed send still blocks retries for that window.
+            // stamp is set before sending, so a failed send still blocks retries for that window;
+            // without MQTT nothing is sent and no stamp is set.
             if ((currentTimeUtc - LastUpdateTimeUtc).TotalSeconds < 180)
             {
                 return false;
             }
-
-            LastUpdateTimeUtc = currentTimeUtc;
 
             if (IsMqttOnline)
             {
@@ -1087,9 +1083,9 @@ namespace TuyaSmart.Device
         {
             lock (_LastStatus)
             {
-                // The list is trimmed before adding, so it holds up to LastStatusesToKeep + 1
-                // entries. With the default of 1, the last two statuses are kept.
-                while (_LastStatus.Count > LastStatusesToKeep)
+                // The list is trimmed before adding, so it holds up to LastStatusesToKeep entries,
+                // and always the newest one.
+                while (_LastStatus.Count > 0 && _LastStatus.Count >= LastStatusesToKeep)
                 {
                     _LastStatus.RemoveAt(0);
                 }
@@ -1181,8 +1177,8 @@ namespace TuyaSmart.Device
         /// <returns></returns>
         private long GetTimestamp()
         {
-            // This is Unix time in seconds, built from the local DateTime.Now rather than UTC.
-            return (long)(DateTime.Now - new DateTime(1970, 1, 1)).TotalSeconds;
+            // Unix time in seconds, counted in UTC.
+            return (long)(DateTime.UtcNow - new DateTime(1970, 1, 1)).TotalSeconds;
         }
 
         public override string ToString()

@@ -131,6 +131,9 @@ namespace TuyaSmart.Device
                    = new System.Runtime.Serialization.Formatters.Binary.BinaryFormatter();
 
                 lock (idToDevice)
+                lock (deviceInfos)
+                lock (productInfos)
+                lock (upgradeInfos)
                 {
                     formatter.Serialize(saveToStream, serialVersionUID);
                     formatter.Serialize(saveToStream, idToDevice);
@@ -156,10 +159,14 @@ namespace TuyaSmart.Device
                 System.Runtime.Serialization.IFormatter formatter
                    = new System.Runtime.Serialization.Formatters.Binary.BinaryFormatter();
                 formatter.Context = new StreamingContext(StreamingContextStates.Persistence, this);
+                formatter.Binder = new DeviceCacheBinder();
 
                 List<string> IdsLoaded = new List<string>();
 
                 lock (idToDevice)
+                lock (deviceInfos)
+                lock (productInfos)
+                lock (upgradeInfos)
                 {
                     if ((Int64)formatter.Deserialize(loadFromStream) != this.serialVersionUID)
                     {
@@ -206,6 +213,40 @@ namespace TuyaSmart.Device
                 Console.WriteLine("Exception loading cache: " + error.Message + " " + error.StackTrace);
             }
             return null;
+        }
+
+        /// <summary>
+        /// Lets a cache stream build only the types that SaveDevices writes: this library's own,
+        /// primitives, strings and dates, and the collections, tuples and comparers that hold
+        /// them. Any other type stops the load.
+        /// </summary>
+        private sealed class DeviceCacheBinder : SerializationBinder
+        {
+            private static readonly HashSet<Type> cacheTypes = new HashSet<Type>()
+            {
+                typeof(object), typeof(string), typeof(decimal), typeof(DateTime), typeof(TimeSpan),
+                typeof(Dictionary<,>), typeof(List<>), typeof(HashSet<>), typeof(KeyValuePair<,>), typeof(Tuple<,>),
+                typeof(System.Collections.ObjectModel.ReadOnlyCollection<>), EqualityComparer<int>.Default.GetType().GetGenericTypeDefinition()
+            };
+
+            public override Type BindToType(string assemblyName, string typeName)
+            {
+                Type type = Type.GetType(typeName + ", " + assemblyName);
+                if (type == null || !IsCacheType(type))
+                {
+                    throw new SerializationException("Type not allowed in a device cache: " + typeName);
+                }
+                return type;
+            }
+
+            private static bool IsCacheType(Type type)
+            {
+                if (type.IsConstructedGenericType)
+                {
+                    return IsCacheType(type.GetGenericTypeDefinition()) && type.GetGenericArguments().All(IsCacheType);
+                }
+                return type.IsPrimitive || type.Assembly == typeof(TuyaDevices).Assembly || cacheTypes.Contains(type);
+            }
         }
         #endregion
 
@@ -432,7 +473,8 @@ namespace TuyaSmart.Device
                             }
                         }
                     }
-                    DevicesRemoved?.Invoke(this, localOnlyDevices);
+                    // Devices kept until their timeout are not reported as removed.
+                    DevicesRemoved?.Invoke(this, localOnlyDevices.Where(id => GetDeviceById(id) == null).ToList());
                 }
 
                 if (cloudOnlyDevices.Count > 0)
@@ -501,7 +543,10 @@ namespace TuyaSmart.Device
                             {
                                 kvp.Value.SoftwareVersion = cloudDevicesDictionary[kvp.Key]["verSw"];
                             }
-                            deviceInfos[kvp.Key] = cloudDevicesDictionary[kvp.Key];
+                            lock (deviceInfos)
+                            {
+                                deviceInfos[kvp.Key] = cloudDevicesDictionary[kvp.Key];
+                            }
                         }
                     }
                 }
@@ -769,9 +814,13 @@ namespace TuyaSmart.Device
         {
             Dictionary<string, object> result = await task
                 .ConfigureAwait(continueOnCapturedContext: false);
-            lock (deviceInfos)
+            // A failed request gives null, which is not kept, so the next beacon asks again.
+            if (result != null)
             {
-                deviceInfos[gwId] = result;
+                lock (deviceInfos)
+                {
+                    deviceInfos[gwId] = result;
+                }
             }
         }
 
@@ -856,9 +905,14 @@ namespace TuyaSmart.Device
             List<Dictionary<string, object>> result = await task
                 .ConfigureAwait(continueOnCapturedContext: false);
 
-            lock (upgradeInfos)
+            // A failed request with nothing cached gives null, which is not kept, so HasUpgrade
+            // answers UNKNOWN.
+            if (result != null)
             {
-                upgradeInfos[deviceId] = result;
+                lock (upgradeInfos)
+                {
+                    upgradeInfos[deviceId] = result;
+                }
             }
         }
 

@@ -84,15 +84,16 @@ namespace TuyaSmart.Device
         [MethodImpl(MethodImplOptions.Synchronized)]
         public void StopListener()
         {
-            if (mqttClient != null)
-            {
-                mqttClient.Dispose();
-                mqttClient = null;
-            }
+            // The token is cancelled first, so the disconnect handler does not reconnect.
             if (cancellationTokenSource != null)
             {
                 cancellationTokenSource.Cancel();
                 cancellationTokenSource = null;
+            }
+            if (mqttClient != null)
+            {
+                mqttClient.Dispose();
+                mqttClient = null;
             }
         }
 

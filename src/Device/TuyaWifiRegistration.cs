@@ -100,7 +100,7 @@ namespace TuyaSmart.Device
                                 var broadcastEndpoint = new IPEndPoint(IPAddress.Broadcast, UdpWifiConfigurationPort);
                                 await udpClient.SendAsync(data, data.Length, broadcastEndpoint).ConfigureAwait(false);
                             }
-                            catch (IOException ioe)
+                            catch (Exception ioe) when (ioe is IOException || ioe is SocketException)
                             {
                                 lastException = ioe;
                             }
@@ -361,7 +361,7 @@ namespace TuyaSmart.Device
 
 								totalAttemps += (int)attemptCount;
                             }
-                            catch (IOException ioe)
+                            catch (Exception ioe) when (ioe is IOException || ioe is SocketException)
                             {
                                 RegistrationLogLine?.Invoke(null, "RegisterSmartLink IOException: " + ioe);
                             }

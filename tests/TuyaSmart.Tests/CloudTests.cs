@@ -1,7 +1,11 @@
+using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Net;
+using System.Net.Sockets;
 using System.Threading.Tasks;
 using TuyaSmart.Cloud;
+using TuyaSmart.Cloud.Config;
 using Xunit;
 
 namespace TuyaSmart.Tests
@@ -46,6 +50,15 @@ namespace TuyaSmart.Tests
             var devices = await client.GetDeviceList();
             Assert.True(devices.IsSuccessful(), devices.GetErrorMsg());
             Assert.NotEqual(oldSession, client.Session);
+
+            var silentCloud = new TcpListener(IPAddress.Loopback, 0);
+            silentCloud.Start();
+            var config = new ClientConfig();
+            config.SetEndpoint("http://127.0.0.1:" + ((IPEndPoint)silentCloud.LocalEndpoint).Port);
+            config.SetTimeout(TimeSpan.FromMilliseconds(300));
+            var timedOut = await new TuyaClient(TuyaClient.AccessKeyTypeEnum.Cloud, "testAccessId", "testAccessKey", "us", "testDevice", new TuyaEmailCredentials(1, Email, Password), config, null).UserLogin();
+            silentCloud.Stop();
+            Assert.Contains("Timeout", timedOut.GetErrorMsg());
         }
 
         [Fact]
@@ -73,6 +86,8 @@ namespace TuyaSmart.Tests
             Assert.Equal("p,w", restored.Password);
             Assert.Equal(49, restored.CountryCode);
             Assert.False(restored.UseEncryption);
+            Assert.Equal("de", restored.Region);
+            Assert.Equal("cn", new TuyaEmailCredentials(86, "a@example.com", "pw").Region);
 
             Assert.Null(TuyaCredentials.FromStorageString("1,Email,49,abc"));
             Assert.Null(TuyaCredentials.FromStorageString(stored.Replace("False", "maybe")));

@@ -16,7 +16,7 @@ namespace TuyaSmart.Tests
             {""id"":5,""code"":""colour_data"",""mode"":""rw"",""desc"":"""",""property"":{""type"":""string"",""maxlen"":14}},
             {""id"":6,""code"":""normalTime"",""mode"":""rw"",""desc"":"""",""property"":{""type"":""string"",""maxlen"":255}},
             {""id"":7,""code"":""fault"",""mode"":""ro"",""property"":{""type"":""bitmap"",""label"":[""a"",""b"",""c""],""maxlen"":3}},
-            {""id"":8,""code"":""note"",""mode"":""rw"",""desc"":"""",""property"":{""type"":""string"",""maxlen"":8}}]}";
+            {""id"":8,""code"":""note"",""mode"":""rw"",""property"":{""type"":""string"",""maxlen"":8}}]}";
 
         internal static TuaDeviceDataPoints Build(string schemaJson = SchemaJson)
         {
@@ -37,9 +37,12 @@ namespace TuyaSmart.Tests
             Assert.IsType<TuyaDeviceScheduleDataPoint>(dataPoints[6]);
             Assert.IsType<TuyaDeviceBitmapDataPoint>(dataPoints[7]);
             Assert.IsType<TuyaDeviceStringDataPoint>(dataPoints[8]);
+            Assert.True(dataPoints[1].Equals((object)Build()[1]));
+            Assert.False(dataPoints[1].Equals((object)dataPoints[2]));
 
             var command = Assert.IsType<TuyaDeviceCommandDataPoint>(dataPoints[int.MinValue]);
             Assert.Contains(command.Commands, c => c.CommandName == "All On");
+            Assert.Single(new HashSet<TuyaDeviceDataPointCommand> { new TuyaDeviceDataPointCommand("On", 1, "1:true", 1), new TuyaDeviceDataPointCommand("On", 1, "2:true", 1) });
             command.NewValue = "All On";
             Assert.Equal("true", dataPoints[1].NewValue);
             Assert.Equal("true", dataPoints[2].NewValue);
@@ -78,6 +81,7 @@ namespace TuyaSmart.Tests
             Assert.Equal("ff00000000ffff", Parsed(colour, "ff0000"));
             Assert.Equal("00ff000055ffff", Parsed(colour, "00FF00").ToString().ToLowerInvariant());
             Assert.Equal("00ffff00abffff", Parsed(colour, "00ffff00abffff"));
+            Assert.Equal("ff008000ebffff", Parsed(colour, "ff0080"));
             Assert.Equal("rejected", Parsed(colour, "ff00"));
             Assert.Equal("rejected", Parsed(colour, "gg0000"));
         }

@@ -64,6 +64,7 @@ namespace TuyaSmart.Tests
             points[19].NewValue = 5;
             Assert.Null(points[19].NewValue);
             Assert.Equal((true, 1), await plug.ApplyDataPoints(TuyaDeviceApplyDataPointsEnum.Changed));
+            Assert.Equal(60, points[9].LastSetValue);
             await StandIn.Until(() => (int)StandIn.Dps(devices, StandIn.Plug).Result["9"] == 60);
             Assert.Equal(0, (int)(await StandIn.Dps(devices, StandIn.Plug))["19"]);
 

@@ -1,8 +1,12 @@
+using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Threading;
+using System.Runtime.Serialization.Formatters.Binary;
 using System.Threading.Tasks;
+using Newtonsoft.Json.Linq;
+using TuyaSmart.Cloud;
 using TuyaSmart.Device;
 using TuyaSmart.Device.DataPoints;
 using Xunit;
@@ -47,6 +51,18 @@ namespace TuyaSmart.Tests
         }
 
         [Fact]
+        public async Task SyncFromAListWhileTheCloudRefusesLeavesTheUpgradeStatusUnknown()
+        {
+            using var devices = standIn.Devices();
+            await devices.TuyaClient.UserLogin();
+            var list = JObject.Parse((await devices.TuyaClient.GetDeviceList()).GetRawJson())["result"].ToString();
+
+            using var refused = new TuyaDevices(standIn.Client(new TuyaEmailCredentials(1, "user@example.com", "wrong")), CancellationToken.None);
+            Assert.True((await refused.SyncDevices(list)).Item1);
+            Assert.Equal(TuyaDeviceUpgradeStatus.UNKNOWN, refused.GetDeviceById(StandIn.Bulb).HasUpdates);
+        }
+
+        [Fact]
         public async Task SavedDevicesLoadIntoANewList()
         {
             using var devices = standIn.Devices();
@@ -63,11 +79,26 @@ namespace TuyaSmart.Tests
             var before = devices.GetDeviceById(StandIn.Bulb);
             var after = loaded.GetDeviceById(StandIn.Bulb);
             Assert.Equal(before.LocalKey, after.LocalKey);
+            Assert.True(((object)before).Equals(after));
             Assert.Same(loaded, after.TuyaDevices);
             Assert.Equal(before.TuyaDeviceDataPoints.Select(dp => (dp.DataPointIndex, dp.CurrentValue, dp.NewValue)),
                 after.TuyaDeviceDataPoints.Select(dp => (dp.DataPointIndex, dp.CurrentValue, dp.NewValue)));
             after.TuyaDeviceDataPoints[int.MinValue].NewValue = "Blue";
             Assert.Equal("true", after.TuyaDeviceDataPoints[20].NewValue);
+
+            var formatter = new BinaryFormatter();
+            saved.Position = 0;
+            var altered = new MemoryStream();
+            formatter.Serialize(altered, formatter.Deserialize(saved));
+            formatter.Serialize(altered, new Dictionary<string, TuyaDevice>());
+            formatter.Serialize(altered, new Dictionary<string, Dictionary<string, object>> { [StandIn.Bulb] = new Dictionary<string, object> { ["verSw"] = new Version(2, 1) } });
+            formatter.Serialize(altered, new Dictionary<string, Dictionary<string, object>>());
+            formatter.Serialize(altered, new Dictionary<string, DateTime>());
+            formatter.Serialize(altered, new Dictionary<string, List<Dictionary<string, object>>>());
+            formatter.Serialize(altered, new Dictionary<string, DateTime>());
+            altered.Position = 0;
+            Assert.Null(loaded.LoadDevices(altered));
+            Assert.NotNull(loaded.GetDeviceById(StandIn.Bulb));
         }
     }
 }

@@ -62,11 +62,15 @@ namespace TuyaSmart.Cloud.Internal
                 // With a retry count of zero or less the loop never runs and null is returned.
                 for (int i = 0; i < clientConfig.GetMaxErrorRetry(); ++i)
                 {
+                    // A response that is retried is released first.
+                    response?.Dispose();
                     try
                     {
                         response = await base.SendAsync(request, cancellationToken).ConfigureAwait(false);
                     }
-                    catch (TaskCanceledException)
+                    // The caller's cancellation or timeout, and the last attempt's, go up to the
+                    // caller.
+                    catch (TaskCanceledException) when (!cancellationToken.IsCancellationRequested && i < clientConfig.GetMaxErrorRetry() - 1)
                     {
                         continue;
                     }

@@ -151,8 +151,7 @@ namespace TuyaSmart.Device.DataPoints
                 if ((Byte)Days >= 128) return false;
                 // Uses non-short-circuit | so both times are always evaluated. A null time throws.
                 if (!StartTime.IsValid | !EndTime.IsValid) return false;
-                // Compares references, so two distinct but equal times still pass this check.
-                if (StartTime == EndTime) return false;
+                if (StartTime.Equals(EndTime)) return false;
 
                 return true;
             }

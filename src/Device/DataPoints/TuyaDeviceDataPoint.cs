@@ -137,16 +137,16 @@ namespace TuyaSmart.Device.DataPoints
       this.Passive = (dynamic)(dpScema.ContainsKey("passive") ? dpScema["passive"] : false);
     }
     /// <summary>
-    /// This compares the index with the other object itself, so it is true only when obj is a boxed
-    /// int equal to DataPointIndex.
+    /// Another data point is compared by its index; any other obj is compared with the index
+    /// itself, so a boxed int equal to DataPointIndex matches too.
     /// </summary>
     public override bool Equals(object obj)
     {
-      return this.DataPointIndex.Equals(obj);
+      return obj is TuyaDeviceDataPoint dataPoint ? this.Equals(dataPoint) : this.DataPointIndex.Equals(obj);
     }
-    public bool Equals(TuyaDevice obj)
+    public bool Equals(TuyaDeviceDataPoint obj)
     {
-      return this.DataPointIndex.Equals(obj);
+      return obj != null && this.DataPointIndex.Equals(obj.DataPointIndex);
     }
     public override int GetHashCode()
     {
@@ -205,8 +205,8 @@ namespace TuyaSmart.Device.DataPoints
       }
       var newValue = this.NewValue;
       // The pending value is cleared before it is parsed, so a value that fails to parse is
-      // dropped, not retried.
-      this.NewValue = null;
+      // dropped, not retried. LastSetValue keeps it.
+      this.newValueInternal = null;
       if (!this.TryParse(newValue.ToString(), out var result))
       {
         return (false, this.CurrentValue, this.CurrentValue);
@@ -262,7 +262,7 @@ namespace TuyaSmart.Device.DataPoints
               {
                 dataPoints.Add(new TuyaDeviceRgbHsvDataPoint(dataPointId, dpScema, property));
               }
-              else if (dpScema["desc"] == "rgbhsv" && code.ToString().EndsWith("_data"))
+              else if (dpScema.ContainsKey("desc") && dpScema["desc"] == "rgbhsv" && code.ToString().EndsWith("_data"))
               {
                 dataPoints.Add(new TuyaDeviceRgbHsvDataPoint(dataPointId, dpScema, property));
               }
@@ -395,19 +395,21 @@ namespace TuyaSmart.Device.DataPoints
                   }
                   if (commandInfo.ContainsKey("value"))
                   {
-                    if (!int.TryParse(commandInfo["value"].ToString(), out value))
+                    if (!int.TryParse(commandInfo["value"].ToString(), out int parsedValue))
                     {
-                      // A value or sort that is not an integer drops the whole command, and the
-                      // counter does not advance.
+                      // A value or sort that is not an integer drops the whole command, and a
+                      // failed parse leaves its counter as it was.
                       continue;
                     }
+                    value = parsedValue;
                   }
                   if (commandInfo.ContainsKey("sort"))
                   {
-                    if (!int.TryParse(commandInfo["sort"].ToString(), out sortOrder))
+                    if (!int.TryParse(commandInfo["sort"].ToString(), out int parsedSort))
                     {
                       continue;
                     }
+                    sortOrder = parsedSort;
                   }
                   commands.Add(new TuyaDeviceDataPointCommand(commandInfo["name"].ToString(), value, command, sortOrder));
                   commandNames.Add(commandInfo["name"].ToString());

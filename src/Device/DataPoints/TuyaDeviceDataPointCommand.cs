@@ -25,13 +25,11 @@ namespace TuyaSmart.Device.DataPoints
         }
 
         /// <summary>
-        /// Equals compares CommandName and CommandValue, while the hash uses CommandName and
-        /// CommandData. Two commands can be equal but have different hashes, so hashed collections
-        /// may not treat them as equal.
+        /// Equals and the hash both use CommandName and CommandValue.
         /// </summary>
         public override int GetHashCode()
         {
-            return CommandName.GetHashCode() ^ CommandData.GetHashCode();
+            return CommandName.GetHashCode() ^ CommandValue.GetHashCode();
         }
 
         public override bool Equals(object obj)
@@ -45,9 +43,7 @@ namespace TuyaSmart.Device.DataPoints
 
         public bool Equals(TuyaDeviceDataPointCommand that)
         {
-            // Equals(TuyaDeviceDataPointCommand) reads from 'that' without a null check, so
-            // passing null throws.
-            if (CommandName != that.CommandName)
+            if (that == null || CommandName != that.CommandName)
             {
                 return false;
             }

@@ -52,9 +52,9 @@ namespace TuyaSmart.Device.DataPoints
 
         internal static Boolean Validate(String value)
         {
-            // The \b anchors with \A and \Z reject any string that is not all hex digits.
+            // The \b anchors with \A and \z reject any string that is not all hex digits.
             if (value.Length == 6 || value.Length == 14) // Value must always be 6 or 14 hex characters
-                return Regex.IsMatch(value, @"\A\b[0-9a-fA-F]+\b\Z"); // Contains only hex numeric characters
+                return Regex.IsMatch(value, @"\A\b[0-9a-fA-F]+\b\z"); // Contains only hex numeric characters
 
             return false;
         }
@@ -86,11 +86,12 @@ namespace TuyaSmart.Device.DataPoints
                 // A grey (s = 0) keeps h at 0, which avoids dividing by a zero max-min.
                 if (Math.Abs(s - 0) > double.Epsilon)
                 {
-                    // Hue may come out negative here. Example: pure red with some blue, R=255 G=0
-                    // B=128, gives h = -21.
+                    // Hue may come out negative here and is wrapped into 0..255. Example: pure red
+                    // with some blue, R=255 G=0 B=128, gives h = -21, which becomes 235.
                     if (maxRgb == color.R) h = 0 + 43 * (color.G - color.B) / (maxRgb - minRgb);
                     else if (maxRgb == color.G) h = 85 + 43 * (color.B - color.R) / (maxRgb - minRgb);
                     else h = 171 + 43 * (color.R - color.G) / (maxRgb - minRgb);
+                    if (h < 0) h += 256;
                 }
             }
 

@@ -97,10 +97,12 @@ namespace TuyaSmart.Device.DataPoints
                 try
                 {
                     // A plain value is accepted even when its records are bad, because
-                    // ParseSchedule skips them. Only the decoded length limit rejects it.
-                    Schedule = ParseSchedule(Code, value, out decodedLength).ToArray();
+                    // ParseSchedule skips them. Only the decoded length limit rejects it, and then
+                    // Schedule is left as it was.
+                    var schedule = ParseSchedule(Code, value, out decodedLength).ToArray();
 
                     if (decodedLength > MaxLength) throw new FormatException("value too long after base64 decoding");
+                    Schedule = schedule;
                 }
                 catch (FormatException)
                 {
