@@ -224,7 +224,7 @@ namespace TuyaSmart.Device
         {
             private static readonly HashSet<Type> cacheTypes = new HashSet<Type>()
             {
-                typeof(object), typeof(string), typeof(decimal), typeof(DateTime), typeof(TimeSpan),
+                typeof(object), typeof(string), typeof(DateTime),
                 typeof(Dictionary<,>), typeof(List<>), typeof(HashSet<>), typeof(KeyValuePair<,>), typeof(Tuple<,>),
                 typeof(System.Collections.ObjectModel.ReadOnlyCollection<>), EqualityComparer<int>.Default.GetType().GetGenericTypeDefinition()
             };
