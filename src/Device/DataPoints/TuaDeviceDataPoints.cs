@@ -41,7 +41,7 @@ namespace TuyaSmart.Device.DataPoints
         /// Returns null, not an empty list, when nothing changed. Keys that are not numeric and
         /// indexes that are unknown are skipped.
         /// </summary>
-        internal System.Collections.Generic.IList<Tuple<int, object, object>> ProceessUpdates(
+        internal System.Collections.Generic.IList<Tuple<int, object, object>> ProcessUpdates(
             TuyaDevice tuyaDevice,
             Dictionary<string, object> dps)
         {

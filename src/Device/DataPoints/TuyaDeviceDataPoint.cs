@@ -123,18 +123,18 @@ namespace TuyaSmart.Device.DataPoints
     /// A missing or blank mode falls back to "rw", so points without a mode in the schema accept
     /// new values.
     /// </summary>
-    protected TuyaDeviceDataPoint(int dataPointIndex, TuyaDeviceDataPointTypeEnum dataPointType, Dictionary<string, object> dpScema)
+    protected TuyaDeviceDataPoint(int dataPointIndex, TuyaDeviceDataPointTypeEnum dataPointType, Dictionary<string, object> dpSchema)
     {
       this.DataPointIndex = dataPointIndex;
       this.DataPointType = dataPointType;
-      this.Code = (dynamic)(dpScema.ContainsKey("code") ? dpScema["code"] : string.Empty);
-      this.Mode = (dynamic)(dpScema.ContainsKey("mode") ? dpScema["mode"] : "rw");
+      this.Code = (dynamic)(dpSchema.ContainsKey("code") ? dpSchema["code"] : string.Empty);
+      this.Mode = (dynamic)(dpSchema.ContainsKey("mode") ? dpSchema["mode"] : "rw");
       if (string.IsNullOrWhiteSpace(this.Mode))
       {
         this.Mode = "rw";
       }
-      this.IconName = (dynamic)(dpScema.ContainsKey("iconname") ? dpScema["iconname"] : string.Empty);
-      this.Passive = (dynamic)(dpScema.ContainsKey("passive") ? dpScema["passive"] : false);
+      this.IconName = (dynamic)(dpSchema.ContainsKey("iconname") ? dpSchema["iconname"] : string.Empty);
+      this.Passive = (dynamic)(dpSchema.ContainsKey("passive") ? dpSchema["passive"] : false);
     }
     /// <summary>
     /// Another data point is compared by its index; any other obj is compared with the index
@@ -230,78 +230,66 @@ namespace TuyaSmart.Device.DataPoints
     /// </summary>
     internal static void ProcessSchema(Dictionary<string, object> schemaInfo, TuaDeviceDataPoints dataPoints)
     {
-      var enumerator = ((IEnumerable)schemaInfo["schema"]).GetEnumerator();
-      try
+      foreach (Dictionary<string, dynamic> dpSchema in (IEnumerable)schemaInfo["schema"])
       {
-        while (enumerator.MoveNext())
+        try
         {
-          Dictionary<string, dynamic> dpScema = (Dictionary<string, dynamic>)enumerator.Current;
-          try
+          int dataPointId = (int)dpSchema["id"];
+          dynamic code = dpSchema["code"];
+          Console.WriteLine("Processing DP{0} code={1}", dataPointId.ToString(), code.ToString());
+          dynamic property = dpSchema["property"];
+          if (property["type"] == "bool")
           {
-            int dataPointId = (int)dpScema["id"];
-            dynamic code = dpScema["code"];
-            Console.WriteLine("Processing DP{0} code={1}", dataPointId.ToString(), code.ToString());
-            dynamic property = dpScema["property"];
-            if ((bool)(property["type"] == "bool"))
+            dataPoints.Add(new TuyaDeviceBooleanDataPoint(dataPointId, dpSchema, property));
+          }
+          else if (property["type"] == "value")
+          {
+            dataPoints.Add(new TuyaDeviceValueDataPoint(dataPointId, dpSchema, property));
+          }
+          else if (property["type"] == "enum")
+          {
+            dataPoints.Add(new TuyaDeviceEnumDataPoint(dataPointId, dpSchema, property));
+          }
+          else if (property["type"] == "string")
+          {
+            // A string point becomes a colour point when its code is colour_data, or when its
+            // desc is rgbhsv and its code ends in _data.
+            if (code.ToString() == "colour_data")
             {
-              dataPoints.Add(new TuyaDeviceBooleanDataPoint(dataPointId, dpScema, property));
+              dataPoints.Add(new TuyaDeviceRgbHsvDataPoint(dataPointId, dpSchema, property));
             }
-            else if ((bool)(property["type"] == "value"))
+            else if (dpSchema.ContainsKey("desc") && dpSchema["desc"] == "rgbhsv" && code.ToString().EndsWith("_data"))
             {
-              dataPoints.Add(new TuyaDeviceValueDataPoint(dataPointId, dpScema, property));
-            }
-            else if ((bool)(property["type"] == "enum"))
-            {
-              dataPoints.Add(new TuyaDeviceEnumDataPoint(dataPointId, dpScema, property));
-            }
-            else if ((bool)(property["type"] == "string"))
-            {
-              // A string point becomes a colour point when its code is colour_data, or when its
-              // desc is rgbhsv and its code ends in _data.
-              if ((bool)(code.ToString() == "colour_data"))
-              {
-                dataPoints.Add(new TuyaDeviceRgbHsvDataPoint(dataPointId, dpScema, property));
-              }
-              else if (dpScema.ContainsKey("desc") && dpScema["desc"] == "rgbhsv" && code.ToString().EndsWith("_data"))
-              {
-                dataPoints.Add(new TuyaDeviceRgbHsvDataPoint(dataPointId, dpScema, property));
-              }
-              else
-              {
-                // Only the three named codes with a maxlen of exactly 255 count as schedules;
-                // other string points stay plain text.
-                dynamic isSchedule = property.ContainsKey("maxlen") && (int)property["maxlen"] == 255 &&
-                  (code == "normalTime" || code == "randomTime" || code == "cycleTime");
-                if (isSchedule)
-                {
-                  dataPoints.Add(new TuyaDeviceScheduleDataPoint(dataPointId, dpScema, property));
-                }
-                else
-                {
-                  dataPoints.Add(new TuyaDeviceStringDataPoint(dataPointId, dpScema, property));
-                }
-              }
-            }
-            else if ((bool)(property["type"] == "bitmap"))
-            {
-              dataPoints.Add(new TuyaDeviceBitmapDataPoint(dataPointId, dpScema, property));
+              dataPoints.Add(new TuyaDeviceRgbHsvDataPoint(dataPointId, dpSchema, property));
             }
             else
             {
-              Console.WriteLine("Unsupported DP type {0}", property["type"]);
+              // Only the three named codes with a maxlen of exactly 255 count as schedules;
+              // other string points stay plain text.
+              dynamic isSchedule = property.ContainsKey("maxlen") && (int)property["maxlen"] == 255 &&
+                (code == "normalTime" || code == "randomTime" || code == "cycleTime");
+              if (isSchedule)
+              {
+                dataPoints.Add(new TuyaDeviceScheduleDataPoint(dataPointId, dpSchema, property));
+              }
+              else
+              {
+                dataPoints.Add(new TuyaDeviceStringDataPoint(dataPointId, dpSchema, property));
+              }
             }
           }
-          catch
+          else if (property["type"] == "bitmap")
           {
-            Console.WriteLine("Error processing DP");
+            dataPoints.Add(new TuyaDeviceBitmapDataPoint(dataPointId, dpSchema, property));
+          }
+          else
+          {
+            Console.WriteLine("Unsupported DP type {0}", property["type"]);
           }
         }
-      }
-      finally
-      {
-        if (enumerator is IDisposable)
+        catch
         {
-          (enumerator as IDisposable).Dispose();
+          Console.WriteLine("Error processing DP");
         }
       }
       // Rule-built commands run after all schema points exist, because rules look them up by id
@@ -334,95 +322,72 @@ namespace TuyaSmart.Device.DataPoints
       {
         int matchedRules = 0;
         Dictionary<string, List<string>> variables = new Dictionary<string, List<string>>();
-        var enumerator = ((IEnumerable)dataPointRule["rules"]).GetEnumerator();
-        try
+        foreach (Dictionary<string, object> rule in (IEnumerable)dataPointRule["rules"])
         {
-          while (enumerator.MoveNext())
+          if (!TuyaDeviceDataPoint.ProcessVirtualDataPointsRule(rule, dataPoints, variables))
           {
-            if (!TuyaDeviceDataPoint.ProcessVirtualDataPointsRule((Dictionary<string, object>)enumerator.Current, dataPoints, variables))
-            {
-              break;
-            }
-            matchedRules++;
+            break;
           }
-        }
-        finally
-        {
-          if (enumerator is IDisposable)
-          {
-            (enumerator as IDisposable).Dispose();
-          }
+          matchedRules++;
         }
         if (matchedRules == dataPointRule["rules"].Count)
         {
-          var enumerator2 = ((IEnumerable)dataPointRule["commands"]).GetEnumerator();
-          try
+          foreach (Dictionary<string, dynamic> commandInfo in (IEnumerable)dataPointRule["commands"])
           {
-            while (enumerator2.MoveNext())
+            if (commandInfo.ContainsKey("name") && commandInfo.ContainsKey("command"))
             {
-              Dictionary<string, dynamic> commandInfo = (Dictionary<string, dynamic>)enumerator2.Current;
-              if (commandInfo.ContainsKey("name") && commandInfo.ContainsKey("command"))
+              if (!commandNames.Contains(commandInfo["name"].ToString()))
               {
-                if (!commandNames.Contains(commandInfo["name"].ToString()))
+                string command = (string)commandInfo["command"];
+                // Each pass expands one $$RGBTOHSV(r,g,b) call, and the loop runs until none can
+                // be expanded.
+                while (TuyaDeviceDataPoint.ReplaceRGBTOHSV(ref command))
                 {
-                  string command = (string)commandInfo["command"];
-                  // Each pass expands one $$RGBTOHSV(r,g,b) call, and the loop runs until none can
-                  // be expanded.
-                  while (TuyaDeviceDataPoint.ReplaceRGBTOHSV(ref command))
-                  {
-                  }
-                  if (variables.Count > 0)
-                  {
-                    foreach (KeyValuePair<string, List<string>> item in variables)
-                    {
-                      // A command naming a variable is repeated once per matched index and joined
-                      // with commas; for example "dp X" with X bound to 20 and 21 becomes "dp
-                      // 20,dp 21".
-                      if (command.IndexOf(item.Key, StringComparison.InvariantCulture) >= 0)
-                      {
-                        StringBuilder stringBuilder = new StringBuilder();
-                        foreach (string variableValue in item.Value)
-                        {
-                          if (stringBuilder.Length > 0)
-                          {
-                            stringBuilder.Append(',');
-                          }
-                          stringBuilder.Append(command.Replace(item.Key, variableValue));
-                        }
-                        command = stringBuilder.ToString();
-                      }
-                    }
-                  }
-                  if (commandInfo.ContainsKey("value"))
-                  {
-                    if (!int.TryParse(commandInfo["value"].ToString(), out int parsedValue))
-                    {
-                      // A value or sort that is not an integer drops the whole command, and a
-                      // failed parse leaves its counter as it was.
-                      continue;
-                    }
-                    value = parsedValue;
-                  }
-                  if (commandInfo.ContainsKey("sort"))
-                  {
-                    if (!int.TryParse(commandInfo["sort"].ToString(), out int parsedSort))
-                    {
-                      continue;
-                    }
-                    sortOrder = parsedSort;
-                  }
-                  commands.Add(new TuyaDeviceDataPointCommand(commandInfo["name"].ToString(), value, command, sortOrder));
-                  commandNames.Add(commandInfo["name"].ToString());
-                  value++;
                 }
+                if (variables.Count > 0)
+                {
+                  foreach (KeyValuePair<string, List<string>> item in variables)
+                  {
+                    // A command naming a variable is repeated once per matched index and joined
+                    // with commas; for example "dp X" with X bound to 20 and 21 becomes "dp
+                    // 20,dp 21".
+                    if (command.IndexOf(item.Key, StringComparison.InvariantCulture) >= 0)
+                    {
+                      StringBuilder stringBuilder = new StringBuilder();
+                      foreach (string variableValue in item.Value)
+                      {
+                        if (stringBuilder.Length > 0)
+                        {
+                          stringBuilder.Append(',');
+                        }
+                        stringBuilder.Append(command.Replace(item.Key, variableValue));
+                      }
+                      command = stringBuilder.ToString();
+                    }
+                  }
+                }
+                if (commandInfo.ContainsKey("value"))
+                {
+                  if (!int.TryParse(commandInfo["value"].ToString(), out int parsedValue))
+                  {
+                    // A value or sort that is not an integer drops the whole command, and a
+                    // failed parse leaves its counter as it was.
+                    continue;
+                  }
+                  value = parsedValue;
+                }
+                if (commandInfo.ContainsKey("sort"))
+                {
+                  if (!int.TryParse(commandInfo["sort"].ToString(), out int parsedSort))
+                  {
+                    continue;
+                  }
+                  sortOrder = parsedSort;
+                }
+                commands.Add(new TuyaDeviceDataPointCommand(commandInfo["name"].ToString(), value, command, sortOrder));
+                commandNames.Add(commandInfo["name"].ToString());
+                value++;
               }
-            }
-          }
-          finally
-          {
-            if (enumerator2 is IDisposable)
-            {
-              (enumerator2 as IDisposable).Dispose();
             }
           }
         }

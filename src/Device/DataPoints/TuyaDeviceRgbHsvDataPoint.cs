@@ -101,8 +101,8 @@ namespace TuyaSmart.Device.DataPoints
             stringBuilderHsv.Append(((int)h).ToString("x4").Substring(0, 4));
 
             // SV: Two hex characters
-            stringBuilderHsv.Append(((int)s).ToString("x2".Substring(0, 2)));
-            stringBuilderHsv.Append(((int)v).ToString("x2".Substring(0, 2)));
+            stringBuilderHsv.Append(((int)s).ToString("x2"));
+            stringBuilderHsv.Append(((int)v).ToString("x2"));
             stringBuilderRgb.Append(stringBuilderHsv);
 
             // The RGB part is always 6 characters, so this fires when the HSV part is longer than
