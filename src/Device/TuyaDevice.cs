@@ -397,7 +397,7 @@ namespace TuyaSmart.Device
             // device info may return this key as the current status
             if (deviceInfo.ContainsKey("dps"))
             {
-                var changes = TuyaDeviceDataPoints.ProceessUpdates(this, deviceInfo["dps"]);
+                var changes = TuyaDeviceDataPoints.ProcessUpdates(this, deviceInfo["dps"]);
                 if (changes != null)
                 {
                     TuyaDevices?.InvokeDeviceChanged(this, changes);
@@ -752,8 +752,8 @@ namespace TuyaSmart.Device
 
                         // State-change frames arrive encrypted with the local key and the device's
                         // protocol version. Status replies are parsed as they are.
-                        var decody = TuyaNetwork.DecryptDeviceData(decoded.Item2, LocalKey, this.Version);
-                        var json = JsonConvert.DeserializeObject<Dictionary<string, object>>(decody);
+                        var decrypted = TuyaNetwork.DecryptDeviceData(decoded.Item2, LocalKey, this.Version);
+                        var json = JsonConvert.DeserializeObject<Dictionary<string, object>>(decrypted);
                         var status = TuyaClient.ExpandJson(json);
                         HandleStatus(status, false, decoded.Item2);
                         break;
@@ -788,7 +788,7 @@ namespace TuyaSmart.Device
             // same protocol 5 as commands.
             dps.Add("1", null);
 
-            return await SendMqttData(BuildMqttCommand(5, dps)).ConfigureAwait(false);
+            return await SendMqttData(BuildMqttCommand(TuyaDeviceCommand.MqttCommand, dps)).ConfigureAwait(false);
 
         }
 
@@ -807,7 +807,7 @@ namespace TuyaSmart.Device
             if (IsMqttOnline)
             {
                 LastUpdateTimeUtc = currentTimeUtc;
-                return await SendMqttData(BuildMqttCommand(15)).ConfigureAwait(false);
+                return await SendMqttData(BuildMqttCommand(TuyaDeviceCommand.MqttFirmwareUpdate)).ConfigureAwait(false);
             }
             else
             {
@@ -820,7 +820,7 @@ namespace TuyaSmart.Device
         {
             if (IsMqttOnline)
             {
-                return await SendMqttData(BuildMqttCommand(11)).ConfigureAwait(false);
+                return await SendMqttData(BuildMqttCommand(TuyaDeviceCommand.CloudRemoval)).ConfigureAwait(false);
             }
             else
             {
@@ -834,7 +834,7 @@ namespace TuyaSmart.Device
             if (IsMqttOnline)
             {
                 // This sends the same protocol 11 message as RequestFactoryReset.
-                return await SendMqttData(BuildMqttCommand(11)).ConfigureAwait(false);
+                return await SendMqttData(BuildMqttCommand(TuyaDeviceCommand.CloudRemoval)).ConfigureAwait(false);
             }
             else
             {
@@ -864,7 +864,7 @@ namespace TuyaSmart.Device
             // but not for device to respond to request
             if (!(await SendTcpData(BuildTcpCommand(dps, int.MinValue), true).ConfigureAwait(false)))
             {
-                if (!(await SendMqttData(BuildMqttCommand(5, dps)).ConfigureAwait(false)))
+                if (!(await SendMqttData(BuildMqttCommand(TuyaDeviceCommand.MqttCommand, dps)).ConfigureAwait(false)))
                 {
                     return false;
                 }
@@ -938,19 +938,19 @@ namespace TuyaSmart.Device
 
         internal void HandleMqttData(byte[] data)
         {
-            var decody = TuyaNetwork.DecryptDeviceData(
+            var decrypted = TuyaNetwork.DecryptDeviceData(
                Encoding.UTF8.GetString(data),
                LocalKey,
                "2.1");
 
             // Frames that cannot be decrypted with this device's key give empty output and are
             // dropped before JSON parsing.
-            if (string.IsNullOrWhiteSpace(decody))
+            if (string.IsNullOrWhiteSpace(decrypted))
             {
                 return;
             }
 
-            var json = JsonConvert.DeserializeObject<Dictionary<string, object>>(decody);
+            var json = JsonConvert.DeserializeObject<Dictionary<string, object>>(decrypted);
 
             Dictionary<string, dynamic> status = TuyaClient.ExpandJson(json);
 
@@ -964,14 +964,14 @@ namespace TuyaSmart.Device
                 // protocols still count as received data but are otherwise ignored.
                 switch ((long)status["protocol"])
                 {
-                    case 4:
-                        HandleStatus(status, true, decody);
+                    case (long)TuyaDeviceCommand.MqttStatus:
+                        HandleStatus(status, true, decrypted);
                         break;
-                    case 16:
+                    case (long)TuyaDeviceCommand.FirmwareUpdateStatus:
                         if (mqttData.ContainsKey("progress"))
                         {
                             // handle upgrade progress message
-                            var progress = (string)mqttData["progress"].ToString();
+                            var progress = mqttData["progress"].ToString();
 
                             // reset last update time
                             LastUpdateTimeUtc = DateTime.UtcNow;
@@ -1060,7 +1060,7 @@ namespace TuyaSmart.Device
                     }
 
                     // this will represent all changes for this status packet
-                    var changes = (TuyaDeviceDataPoints == null) ? null : TuyaDeviceDataPoints.ProceessUpdates(this, fromMqtt ? status["data"]["dps"] : status["dps"]);
+                    var changes = (TuyaDeviceDataPoints == null) ? null : TuyaDeviceDataPoints.ProcessUpdates(this, fromMqtt ? status["data"]["dps"] : status["dps"]);
 
                     // if no changes, just return
                     if (changes == null)
@@ -1130,7 +1130,7 @@ namespace TuyaSmart.Device
             return buffer;
         }
 
-        private byte[] BuildMqttCommand(int protocol, Dictionary<string, object> dps = null, Dictionary<string, object> additionalCommandData = null)
+        private byte[] BuildMqttCommand(TuyaDeviceCommand protocol, Dictionary<string, object> dps = null, Dictionary<string, object> additionalCommandData = null)
         {
             // first build data object
             Dictionary<string, object> payloadDict = new Dictionary<string, object>{

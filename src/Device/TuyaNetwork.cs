@@ -34,7 +34,7 @@ namespace TuyaSmart.Device
         private CancellationTokenSource cancellationTokenSource = null;
         private Dictionary<string, Task<TuyaDevice>> idToDevice;
         private IMqttClient mqttClient;
-        private ISet<string> mqttDeviceSubscriptons;
+        private ISet<string> mqttDeviceSubscriptions;
 
         internal static readonly byte[] TuyaPacketPrefix = new byte[] { 0x00, 0x00, 0x55, 0xAA };
         internal static readonly byte[] TuyaPacketSuffix = new byte[] { 0x00, 0x00, 0xAA, 0x55 };
@@ -53,7 +53,7 @@ namespace TuyaSmart.Device
             TuyaDevices = tuyaDevices;
             cancellationTokenSource = null;
             idToDevice = new Dictionary<string, Task<TuyaDevice>>();
-            mqttDeviceSubscriptons = new HashSet<string>();
+            mqttDeviceSubscriptions = new HashSet<string>();
             TuyaDevices.DevicesAdded += async (s, e) =>
             {
                 await MqttSubscribe(e).ConfigureAwait(false);
@@ -77,7 +77,7 @@ namespace TuyaSmart.Device
                 return;
             }
             cancellationTokenSource = new CancellationTokenSource();
-            var task = Task.Factory.StartNew(() => StartListeners(cancellationTokenSource.Token),
+            _ = Task.Factory.StartNew(() => StartListeners(cancellationTokenSource.Token),
                 cancellationTokenSource.Token, TaskCreationOptions.PreferFairness | TaskCreationOptions.LongRunning, TaskScheduler.Default);
         }
 
@@ -227,7 +227,7 @@ namespace TuyaSmart.Device
                             int protocol = (int)MessageReceived["protocol"];
                             if (protocol == 0 && MessageReceived["data"].ContainsKey("devId") && MessageReceived.ContainsKey("type"))
                             {
-                                switch (MessageReceived["type"].ToString() as string)
+                                switch (MessageReceived["type"].ToString())
                                 {
                                     case "add":
                                         _ = Task.Run(AddDevices);
@@ -241,21 +241,21 @@ namespace TuyaSmart.Device
                             }
                             else if (protocol == 1 && MessageReceived["data"].ContainsKey("devId") && MessageReceived.ContainsKey("type"))
                             {
-                                switch (MessageReceived["type"].ToString() as string)
+                                switch (MessageReceived["type"].ToString())
                                 {
                                     case "update":
-                                        TuyaDevice td1 = TuyaDevices.GetDeviceById(MessageReceived["data"]["devId"]);
-                                        if (td1 == null)
+                                        TuyaDevice device = TuyaDevices.GetDeviceById(MessageReceived["data"]["devId"]);
+                                        if (device == null)
                                         {
                                             return;
                                         }
-                                        bool b1 = false;
+                                        bool updated = false;
                                         if (MessageReceived["data"].ContainsKey("online"))
                                         {
                                             if (Boolean.TryParse(MessageReceived["data"]["online"].ToString(), out bool online))
                                             {
-                                                td1.IsMqttOnline = online;
-                                                b1 = true;
+                                                device.IsMqttOnline = online;
+                                                updated = true;
                                             }
                                             else
                                             {
@@ -264,27 +264,27 @@ namespace TuyaSmart.Device
                                         }
                                         if (MessageReceived["data"].ContainsKey("verSw"))
                                         {
-                                            b1 = true;
+                                            updated = true;
                                         }
-                                        handled = b1;
+                                        handled = updated;
                                         break;
                                 }
                             }
                             else if (protocol == 3 && MessageReceived["data"].ContainsKey("devId") && MessageReceived.ContainsKey("type"))
                             {
-                                switch (MessageReceived["type"].ToString() as string)
+                                switch (MessageReceived["type"].ToString())
                                 {
                                     case "update":
-                                        TuyaDevice td = TuyaDevices.GetDeviceById(MessageReceived["data"]["devId"]);
-                                        if (td == null)
+                                        TuyaDevice device = TuyaDevices.GetDeviceById(MessageReceived["data"]["devId"]);
+                                        if (device == null)
                                         {
                                             return;
                                         }
                                         if (MessageReceived["data"].ContainsKey("verSw"))
                                         {
-                                            if (td.HasUpdates == TuyaDeviceUpgradeStatus.UPGRADING)
+                                            if (device.HasUpdates == TuyaDeviceUpgradeStatus.UPGRADING)
                                             {
-                                                td.ResetUpdateInfo();
+                                                device.ResetUpdateInfo();
                                                 _ = Task.Run(UpdateDevices);
                                             }
                                             handled = true;
