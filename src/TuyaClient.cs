@@ -617,8 +617,8 @@ namespace TuyaSmart
             #region Device Registration
             TuyaWifiRegistration tuyaWifiRegistration = new TuyaWifiRegistration();
             tuyaWifiRegistration.RegistrationLogLine += TuyaWifiRegistration_RegistrationLogLine;
-            bool registratinokay = await tuyaWifiRegistration.RegisterWifi(RegionCode, token, secret, ssid, password, cancellationToken).ConfigureAwait(false);
-            RegistrationLogLine?.Invoke(this, string.Format("RegisterWifi send status={0}", registratinokay));
+            bool registrationOkay = await tuyaWifiRegistration.RegisterWifi(RegionCode, token, secret, ssid, password, cancellationToken).ConfigureAwait(false);
+            RegistrationLogLine?.Invoke(this, string.Format("RegisterWifi send status={0}", registrationOkay));
 
             RegistrationLogLine?.Invoke(this, string.Format("Connect to '{0}' then press [enter] to continue or [x] to cancel", ssid));
             if (!await WaitForNetworkChange(deviceNetwork, cancellationToken).ConfigureAwait(false))
@@ -658,7 +658,7 @@ namespace TuyaSmart
             // The poller starts at once, but it waits 15 seconds before the first query, which
             // gives the broadcast time to reach the devices. When cancelled it returns -1 rather
             // than a count.
-            Task<int> registrationtask = Task.Run(async () =>
+            Task<int> registrationTask = Task.Run(async () =>
             {
                 try
                 {
@@ -686,7 +686,7 @@ namespace TuyaSmart
             }
             #endregion
 
-            return await registrationtask.ConfigureAwait(false);
+            return await registrationTask.ConfigureAwait(false);
         }
 
         private void TuyaWifiRegistration_RegistrationLogLine(object sender, string logLine)

@@ -159,10 +159,8 @@ namespace TuyaSmart {
       rsa_param.Modulus = ToUnsignedBigEndianByteArray(BigInteger.Parse((dynamic)keyInfo["publicKey"]));
       rsa_param.Exponent = ToUnsignedBigEndianByteArray(BigInteger.Parse((dynamic)keyInfo["exponent"]));
 
-      RSAParameters rsaKeyInfo = rsa_param;
-
-      modulus = PrepareBigInteger(rsaKeyInfo.Modulus);
-      exponent = PrepareBigInteger(rsaKeyInfo.Exponent);
+      modulus = PrepareBigInteger(rsa_param.Modulus);
+      exponent = PrepareBigInteger(rsa_param.Exponent);
       var password_bytes = Encoding.UTF8.GetBytes(MD5Util.GetMD5HexString(password));
 
       // This is raw RSA with no padding: the UTF-8 bytes of the 32-character MD5 hex digest are

@@ -59,19 +59,19 @@ namespace TuyaSmart.Device
                     this.TuyaClient.Dispose();
                 }
 
-                foreach (Task<Dictionary<string, object>> pr in productInfosTasks.Values)
+                foreach (Task<Dictionary<string, object>> task in productInfosTasks.Values)
                 {
                     try
                     {
-                        pr.Wait();
+                        task.Wait();
                     }
                     catch { }
                 }
-                foreach (Task<Dictionary<string, object>> de in deviceInfosTasks.Values)
+                foreach (Task<Dictionary<string, object>> task in deviceInfosTasks.Values)
                 {
                     try
                     {
-                        de.Wait();
+                        task.Wait();
                     }
                     catch { }
                 }
@@ -177,14 +177,14 @@ namespace TuyaSmart.Device
                     Dictionary<string, Dictionary<string, object>> savedProductInfos = (Dictionary<string, Dictionary<string, object>>)formatter.Deserialize(loadFromStream);
                     Dictionary<string, DateTime> savedProductInfosTimeStamps = (Dictionary<string, DateTime>)formatter.Deserialize(loadFromStream);
                     Dictionary<string, List<Dictionary<string, object>>> savedUpgradeInfos = (Dictionary<string, List<Dictionary<string, object>>>)formatter.Deserialize(loadFromStream);
-                    Dictionary<string, DateTime> savedUpgradeInfostimeStamps = (Dictionary<string, DateTime>)formatter.Deserialize(loadFromStream);
+                    Dictionary<string, DateTime> savedUpgradeInfosTimeStamps = (Dictionary<string, DateTime>)formatter.Deserialize(loadFromStream);
 
                     this.idToDevice.ClearAndAddRange(savedIdToDevice);
                     this.deviceInfos.ClearAndAddRange(savedDeviceInfos);
                     this.productInfos.ClearAndAddRange(savedProductInfos);
                     this.productInfosTimeStamps.ClearAndAddRange(savedProductInfosTimeStamps);
                     this.upgradeInfos.ClearAndAddRange(savedUpgradeInfos);
-                    this.upgradeInfosTimeStamps.ClearAndAddRange(savedUpgradeInfostimeStamps);
+                    this.upgradeInfosTimeStamps.ClearAndAddRange(savedUpgradeInfosTimeStamps);
 
                     foreach (TuyaDevice device in this.idToDevice.Values)
                     {
@@ -294,13 +294,13 @@ namespace TuyaSmart.Device
         #endregion
 
         #region Info
-        internal Dictionary<string, object> GetProductInfo(string productInfo)
+        internal Dictionary<string, object> GetProductInfo(string productId)
         {
             lock (productInfos)
             {
-                if (productInfos.ContainsKey(productInfo))
+                if (productInfos.ContainsKey(productId))
                 {
-                    return productInfos[productInfo];
+                    return productInfos[productId];
                 }
                 else
                 {
@@ -309,13 +309,13 @@ namespace TuyaSmart.Device
             }
         }
 
-        internal List<Dictionary<string, object>> GetDeviceUpgrades(string deviceInfo)
+        internal List<Dictionary<string, object>> GetDeviceUpgrades(string deviceId)
         {
             lock (upgradeInfos)
             {
-                if (upgradeInfos.ContainsKey(deviceInfo))
+                if (upgradeInfos.ContainsKey(deviceId))
                 {
-                    return upgradeInfos[deviceInfo];
+                    return upgradeInfos[deviceId];
                 }
                 else
                 {
@@ -324,23 +324,23 @@ namespace TuyaSmart.Device
             }
         }
 
-        public TuyaDeviceUpgradeStatus HasUpgrade(string deviceInfo)
+        public TuyaDeviceUpgradeStatus HasUpgrade(string deviceId)
         {
             TuyaDeviceUpgradeStatus result;
             int upgradeStatus;
             lock (upgradeInfos)
             {
-                if (!upgradeInfos.ContainsKey(deviceInfo))
+                if (!upgradeInfos.ContainsKey(deviceId))
                 {
                     return TuyaDeviceUpgradeStatus.UNKNOWN;
                 }
 
                 result = TuyaDeviceUpgradeStatus.NO_UPGRADE;
-                foreach (Dictionary<string, object> ugp in upgradeInfos[deviceInfo])
+                foreach (Dictionary<string, object> upgradeInfo in upgradeInfos[deviceId])
                 {
-                    if (ugp.ContainsKey("upgradeStatus"))
+                    if (upgradeInfo.ContainsKey("upgradeStatus"))
                     {
-                        if (Int32.TryParse(ugp["upgradeStatus"].ToString(), out upgradeStatus))
+                        if (Int32.TryParse(upgradeInfo["upgradeStatus"].ToString(), out upgradeStatus))
                         {
                             if (upgradeStatus > 0 && result != TuyaDeviceUpgradeStatus.HAS_FORCE_OR_REMIND_UPGRADE)
                             {
@@ -883,8 +883,7 @@ namespace TuyaSmart.Device
                 {
                     upgradeInfosTimeStamps[deviceId] = DateTime.UtcNow;
                 }
-                List<Dictionary<string, object>> lst = (List<Dictionary<string, object>>)response.GetResult();
-                return lst;
+                return (List<Dictionary<string, object>>)response.GetResult();
             }
             else
             {
@@ -939,10 +938,10 @@ namespace TuyaSmart.Device
             {
                 return new TuyaDevice(this, deviceInfo);
             }
-            catch (Exception ecx)
+            catch (Exception error)
             {
-                Console.WriteLine("CreateDeviceFromCloud exception {0}", ecx);
-                ExceptionOccured?.Invoke(this, ecx);
+                Console.WriteLine("CreateDeviceFromCloud exception {0}", error);
+                ExceptionOccured?.Invoke(this, error);
             }
             return null;
         }
@@ -954,9 +953,9 @@ namespace TuyaSmart.Device
             {
                 return new TuyaDevice(this, productInfo, deviceInfo, version, ipAddress);
             }
-            catch (Exception ecx)
+            catch (Exception error)
             {
-                ExceptionOccured?.Invoke(this, ecx);
+                ExceptionOccured?.Invoke(this, error);
             }
             return null;
         }

@@ -305,7 +305,7 @@ namespace TuyaSmart.Device
             {
                 using (var udpClients = GetUdpClients(port, RegistrationLogLine))
                 {
-                    int totalAttemps = 0;
+                    int totalAttempts = 0;
                     var startTime = DateTime.UtcNow;
                     // one and a half minute should be enough time
                     int timeoutSeconds = 90;
@@ -359,7 +359,7 @@ namespace TuyaSmart.Device
 								if (!cancellationToken.IsCancellationRequested)
                                     await Task.Delay(2000).ConfigureAwait(false);
 
-								totalAttemps += (int)attemptCount;
+								totalAttempts += (int)attemptCount;
                             }
                             catch (Exception ioe) when (ioe is IOException || ioe is SocketException)
                             {
@@ -368,7 +368,7 @@ namespace TuyaSmart.Device
                         }
                     }
                     // A cancelled run reports 0 even when some rounds were sent.
-                    return cancellationToken.IsCancellationRequested ? 0 : totalAttemps;
+                    return cancellationToken.IsCancellationRequested ? 0 : totalAttempts;
                 }
             }
             catch (TaskCanceledException)

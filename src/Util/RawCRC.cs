@@ -22,31 +22,31 @@ namespace TuyaSmart.Util
                     uint temp = tableIndex ^ poly;
                     if ((((b ^ crc) & 0xff) % 2) == 1) tableIndex = temp;
 
-                    temp = (uint)(tableIndex >> 1);
+                    temp = tableIndex >> 1;
                     if ((tableIndex % 2) == 1) { temp ^= poly; }
                     tableIndex = temp;
 
-                    temp = (uint)(tableIndex >> 1);
+                    temp = tableIndex >> 1;
                     if ((tableIndex % 2) == 1) { temp ^= poly; }
                     tableIndex = temp;
 
-                    temp = (uint)(tableIndex >> 1);
+                    temp = tableIndex >> 1;
                     if ((tableIndex % 2) == 1) { temp ^= poly; }
                     tableIndex = temp;
 
-                    temp = (uint)(tableIndex >> 1);
+                    temp = tableIndex >> 1;
                     if ((tableIndex % 2) == 1) { temp ^= poly; }
                     tableIndex = temp;
 
-                    temp = (uint)(tableIndex >> 1);
+                    temp = tableIndex >> 1;
                     if ((tableIndex % 2) == 1) { temp ^= poly; }
                     tableIndex = temp;
 
-                    temp = (uint)(tableIndex >> 1);
+                    temp = tableIndex >> 1;
                     if ((tableIndex % 2) == 1) { temp ^= poly; }
                     tableIndex = temp;
 
-                    temp = (uint)(tableIndex >> 1);
+                    temp = tableIndex >> 1;
                     if ((tableIndex % 2) == 1) { temp ^= poly; }
                     tableIndex = temp;
 
