@@ -217,14 +217,14 @@ namespace TuyaSmart.Device
 
         /// <summary>
         /// Lets a cache stream build only the types that SaveDevices writes: this library's own,
-        /// primitives, strings and dates, and the collections, tuples and comparers that hold
-        /// them. Any other type stops the load.
+        /// primitives, strings, dates and bit arrays, and the collections, tuples and comparers
+        /// that hold them. Any other type stops the load.
         /// </summary>
         private sealed class DeviceCacheBinder : SerializationBinder
         {
             private static readonly HashSet<Type> cacheTypes = new HashSet<Type>()
             {
-                typeof(object), typeof(string), typeof(DateTime),
+                typeof(object), typeof(string), typeof(DateTime), typeof(System.Collections.BitArray),
                 typeof(Dictionary<,>), typeof(List<>), typeof(HashSet<>), typeof(KeyValuePair<,>), typeof(Tuple<,>),
                 typeof(System.Collections.ObjectModel.ReadOnlyCollection<>), EqualityComparer<int>.Default.GetType().GetGenericTypeDefinition()
             };
